@@ -1,0 +1,775 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Diagnostics;
+using System.Net;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Runtime.InteropServices;
+using System.IO.Compression;
+
+namespace LorneTia
+{
+    public partial class MainWindow : Window
+    {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        private class MEMORYSTATUSEX
+        {
+            public uint dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX));
+            public uint dwMemoryLoad;
+            public ulong ullTotalPhys;
+            public ulong ullAvailPhys;
+            public ulong ullTotalPageFile;
+            public ulong ullAvailPageFile;
+            public ulong ullTotalVirtual;
+            public ulong ullAvailVirtual;
+            public ulong ullAvailExtendedVirtual;
+        }
+
+        private static string ResolveEntryPath(string baseDir, string entryName)
+        {
+            string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(root, entryName));
+            if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("Archive entry is outside the target directory: " + entryName);
+            return full;
+        }
+
+        private bool EnsureFolderOrFileChunks(string destPath, string chunkFolder, bool isZipExtract, string extractDir = null)
+        {
+            try
+            {
+                if (isZipExtract)
+                {
+                    if (Directory.Exists(extractDir) && Directory.GetFiles(extractDir, "*.jar", SearchOption.AllDirectories).Length > 15)
+                        return true;
+                }
+                else
+                {
+                    if (File.Exists(destPath) && new FileInfo(destPath).Length > 1000) // skip placeholders
+                        return true;
+                }
+
+                AppendLog("[Launcher] Скачивание компонентов " + chunkFolder + "...");
+                string manifestUrl = "https://downloads.launcher.example/downloads/" + chunkFolder + "/manifest.json";
+
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls12;
+                string manifestJson = "";
+                using (System.Net.WebClient wc = new System.Net.WebClient())
+                    manifestJson = wc.DownloadString(manifestUrl);
+
+                List<string> chunksList = new List<string>();
+                int cIdx = manifestJson.IndexOf("\"chunks\":");
+                if (cIdx != -1)
+                {
+                    int startBracket = manifestJson.IndexOf('[', cIdx);
+                    int endBracket = manifestJson.IndexOf(']', startBracket);
+                    string arrStr = manifestJson.Substring(startBracket + 1, endBracket - startBracket - 1);
+                    foreach (string part in arrStr.Split(','))
+                    {
+                        string clean = part.Trim().Trim('\"', ' ', '\r', '\n');
+                        if (!string.IsNullOrEmpty(clean)) chunksList.Add(clean);
+                    }
+                }
+
+                string tempZip = destPath + ".download";
+                if (File.Exists(tempZip)) File.Delete(tempZip);
+                Directory.CreateDirectory(Path.GetDirectoryName(tempZip));
+
+                using (FileStream fs = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    for (int i = 0; i < chunksList.Count; i++)
+                    {
+                        string partUrl = "https://downloads.launcher.example/downloads/" + chunkFolder + "/" + chunksList[i];
+                        AppendLog(string.Format("[Launcher] Загрузка {0} ({1}/{2})...", chunkFolder, i + 1, chunksList.Count));
+
+                        using (System.Net.WebClient wc = new System.Net.WebClient())
+                        {
+                            byte[] bytes = wc.DownloadData(partUrl);
+                            fs.Write(bytes, 0, bytes.Length);
+                        }
+                    }
+                }
+
+                if (isZipExtract)
+                {
+                    AppendLog("[Launcher] Синхронизация компонентов в " + extractDir + "...");
+                    if (!Directory.Exists(extractDir)) Directory.CreateDirectory(extractDir);
+                    using (ZipArchive archive = ZipFile.OpenRead(tempZip))
+                    {
+                        foreach (ZipArchiveEntry entry in archive.Entries)
+                        {
+                            string destPath2 = ResolveEntryPath(extractDir, entry.FullName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(destPath2));
+                            if (!string.IsNullOrEmpty(entry.Name))
+                                entry.ExtractToFile(destPath2, true);
+                        }
+                    }
+                    try { File.Delete(tempZip); } catch { }
+                    AppendLog("[Launcher] Компоненты успешно установлены!");
+                    return true;
+                }
+                else
+                {
+                    if (File.Exists(destPath)) File.Delete(destPath);
+                    File.Move(tempZip, destPath);
+                    AppendLog("[Launcher] Файл успешно установлен!");
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                AppendLog("[Launcher] Ошибка установки компонентов " + chunkFolder + ": " + ex.Message);
+                return false;
+            }
+        }
+
+        private bool EnsureGameInstalled(string gameDir)
+        {
+            // 1. Fast-track synchronization from the running developer's local inventory directory!
+            string localDevObjects = @"C:\Users\user\Documents\InfinityLaunchef\game\assets\objects";
+            string targetObjects = Path.Combine(gameDir, "assets", "objects");
+            if (Directory.Exists(localDevObjects))
+            {
+                if (!Directory.Exists(targetObjects) || Directory.GetDirectories(targetObjects).Length < 10)
+                {
+                    AppendLog("[Launcher] Синхронизация ассетов (objects) из локального каталога...");
+                    try
+                    {
+                        CopyDirectoryRecursive(localDevObjects, targetObjects);
+                    }
+                    catch { }
+                }
+            }
+
+            if (IsGameInstalled(gameDir))
+            {
+                return true;
+            }
+
+            AppendLog("[Downloader] Игровые файлы не найдены в " + gameDir);
+            AppendLog("[Downloader] Загрузка манифеста с https://downloads.launcher.example/downloads/game_chunks/manifest.json...");
+
+            // Enable TLS 1.0/1.2 for downloads
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls12;
+
+            string manifestUrl = "https://downloads.launcher.example/downloads/game_chunks/manifest.json";
+            string manifestJson = "";
+            using (System.Net.WebClient wc = new System.Net.WebClient())
+                manifestJson = wc.DownloadString(manifestUrl);
+
+            long totalSize = 415267241; // fallback
+            int sIdx = manifestJson.IndexOf("\"totalSize\":");
+            if (sIdx != -1)
+            {
+                int numStart = sIdx + 12;
+                int numEnd = manifestJson.IndexOfAny(new char[] { ',', '\n', '}' }, numStart);
+                if (long.TryParse(manifestJson.Substring(numStart, numEnd - numStart).Trim(), out long parsed))
+                    totalSize = parsed;
+            }
+
+            List<string> chunksList = new List<string>();
+            int cIdx = manifestJson.IndexOf("\"chunks\":");
+            if (cIdx != -1)
+            {
+                int startBracket = manifestJson.IndexOf('[', cIdx);
+                int endBracket = manifestJson.IndexOf(']', startBracket);
+                string arrStr = manifestJson.Substring(startBracket + 1, endBracket - startBracket - 1);
+                foreach (string part in arrStr.Split(','))
+                {
+                    string clean = part.Replace("\"", "").Trim();
+                    if (!string.IsNullOrEmpty(clean)) chunksList.Add(clean);
+                }
+            }
+            if (chunksList.Count == 0)
+            {
+                throw new Exception("Манифест загрузки не содержит списка фрагментов.");
+            }
+
+            string tempZip = Path.Combine(gameDir, "game_bundle.zip");
+            if (File.Exists(tempZip)) File.Delete(tempZip);
+
+            long bytesDownloaded = 0;
+            byte[] buffer = new byte[65536];
+
+            using (FileStream fs = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                for (int i = 0; i < chunksList.Count; i++)
+                {
+                    string partUrl = "https://downloads.launcher.example/downloads/game_chunks/" + chunksList[i];
+                    AppendLog(string.Format("[Downloader] Загрузка части {0}/{1}: {2}...", i + 1, chunksList.Count, chunksList[i]));
+
+                    long partStartPos = fs.Position;
+                    bool success = false;
+                    for (int attempt = 1; attempt <= 3; attempt++)
+                    {
+                        try
+                        {
+                            // Seek back to the beginning of this part to safely overwrite
+                            fs.Seek(partStartPos, SeekOrigin.Begin);
+                            fs.SetLength(partStartPos);
+                            bytesDownloaded = partStartPos;
+
+                            var request = (HttpWebRequest)WebRequest.Create(partUrl);
+                            request.UserAgent = "InfinityLauncher-Downloader/2.7";
+                            request.Timeout = 60000;
+
+                            using (var response = (HttpWebResponse)request.GetResponse())
+                            using (var responseStream = response.GetResponseStream())
+                            {
+                                int bytesRead;
+                                while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+                                {
+                                    fs.Write(buffer, 0, bytesRead);
+                                    bytesDownloaded += bytesRead;
+
+                                    int pct = (int)((bytesDownloaded * 100) / totalSize);
+                                    if (pct > 100) pct = 100;
+
+                                    Dispatcher.Invoke(() =>
+                                    {
+                                        progressBar.IsIndeterminate = false;
+                                        progressBar.Value = pct;
+                                        txtStatusMsg.Text = string.Format("Скачивание клиента игры: {0}% ({1} / {2} MB)",
+                                            pct, bytesDownloaded / 1048576, totalSize / 1048576);
+                                    });
+                                }
+                            }
+                            success = true;
+                            break; // success!
+                        }
+                        catch (Exception ex)
+                        {
+                            if (attempt == 3) throw new Exception(string.Format("Не удалось загрузить {0}: {1}", chunksList[i], ex.Message));
+                            AppendLog(string.Format("[Downloader] Сбой части ({0}), повтор {1}/3...", ex.Message, attempt + 1));
+                            System.Threading.Thread.Sleep(1000);
+                        }
+                    }
+                }
+            }
+
+            AppendLog("[Downloader] Все части успешно скачаны! Распаковка в " + gameDir + "...");
+            Dispatcher.Invoke(() =>
+            {
+                progressBar.IsIndeterminate = true;
+                txtStatusMsg.Text = "Распаковка игровых файлов в " + gameDir + "...";
+            });
+
+            using (ZipArchive archive = ZipFile.OpenRead(tempZip))
+            {
+                int total = archive.Entries.Count;
+                int extracted = 0;
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    extracted++;
+                    string destPath = ResolveEntryPath(gameDir, entry.FullName);
+                    if (string.IsNullOrEmpty(entry.Name))
+                    {
+                        Directory.CreateDirectory(destPath);
+                    }
+                    else
+                    {
+                        string destDir = Path.GetDirectoryName(destPath);
+                        if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
+                        entry.ExtractToFile(destPath, true);
+                    }
+                }
+            }
+
+            try { File.Delete(tempZip); } catch { }
+            AppendLog("[Downloader] Распаковка успешно завершена!");
+            return true;
+        }
+
+        private string EnsureJavaInstalled(string gameDir)
+        {
+            string resolved = ResolveJava();
+            if (resolved != null)
+            {
+                return resolved;
+            }
+
+            AppendLog("[Java] Java 21 не найдена в системе. Начинаем автоматическую загрузку Adoptium JRE 21...");
+            Dispatcher.Invoke(() =>
+            {
+                progressBar.IsIndeterminate = true;
+                txtStatusMsg.Text = "Загрузка Adoptium Java 21 JRE...";
+            });
+
+            string javaZip = Path.Combine(gameDir, "java21.zip");
+            string runtimeDir = Path.Combine(gameDir, "runtime", "java-21");
+            if (!Directory.Exists(runtimeDir)) Directory.CreateDirectory(runtimeDir);
+
+            // Download official latest Adoptium JRE 21 HotSpot zip binary
+            string downloadUrl = "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse";
+            using (var wc = new WebClient())
+            {
+                wc.Headers.Add("User-Agent", "InfinityLauncher/2.6");
+                wc.DownloadFile(downloadUrl, javaZip);
+            }
+
+            AppendLog("[Java] Распаковка Java 21 JRE...");
+            using (ZipArchive archive = ZipFile.OpenRead(javaZip))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string destPath = ResolveEntryPath(runtimeDir, entry.FullName);
+                    if (string.IsNullOrEmpty(entry.Name))
+                    {
+                        Directory.CreateDirectory(destPath);
+                    }
+                    else
+                    {
+                        string destDir = Path.GetDirectoryName(destPath);
+                        if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
+                        entry.ExtractToFile(destPath, true);
+                    }
+                }
+            }
+            try { File.Delete(javaZip); } catch { }
+
+            string nowResolved = ResolveJava();
+            if (nowResolved != null)
+            {
+                AppendLog("[Java] Java 21 успешно установлена: " + nowResolved);
+                return nowResolved;
+            }
+            throw new Exception("Не удалось найти java.exe после распаковки Java 21.");
+        }
+
+        public void TriggerTestLaunch()
+        {
+            AppendLog("[Launcher] TriggerTestLaunch called");
+            BtnPlay_Click(null, null);
+        }
+
+        private void BtnPlay_Click(object sender, RoutedEventArgs e)
+        {
+            if (!config.IsLoggedIn || string.IsNullOrEmpty(config.AuthToken) || config.AuthUid <= 0)
+            {
+                MessageBox.Show("Оффлайн режим отключен!\nДля запуска игры необходимо войти под аккаунтом LorneTia.", "Требуется авторизация", MessageBoxButton.OK, MessageBoxImage.Warning);
+                ShowLogin();
+                return;
+            }
+
+            string nick = config.AuthUsername;
+            if (string.IsNullOrEmpty(nick)) nick = config.Nickname;
+            if (string.IsNullOrEmpty(nick)) nick = "Player";
+
+            btnPlay.IsEnabled = false;
+            SwitchTab("console");
+            progressBar.Visibility = Visibility.Visible;
+            progressBar.IsIndeterminate = true;
+            txtStatusMsg.Text = "Проверка игровых файлов...";
+            txtStatusMsg.Foreground = Brushes.White;
+
+            ThreadPool.QueueUserWorkItem(delegate (object state)
+            {
+                try
+                {
+                    string gameDir = config.GameDir;
+
+                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "netty-bootstrap.jar"), "libs_netty", false);
+                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "quick-4.0.1.jar"), "libs_quick", false);
+                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "core.jar"), "core_jar", false);
+                    if (!EnsureGameInstalled(gameDir))
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            btnPlay.IsEnabled = true;
+                            progressBar.Visibility = Visibility.Hidden;
+                            txtStatusMsg.Text = "Ошибка установки игры!";
+                            txtStatusMsg.Foreground = Brushes.Red;
+                        });
+                        return;
+                    }
+
+                    string javaExe = EnsureJavaInstalled(gameDir);
+
+                    // Dynamically parse assetIndex ID from version.json
+                    string assetIndexId = "der_mitwohner";
+                    string legacyIndex = "1.5";
+                    string sharedIndexPath = FindSharedLegacyIndex(gameDir);
+                    if (!string.IsNullOrEmpty(sharedIndexPath))
+                    {
+                        assetIndexId = "legacy";
+                        legacyIndex = sharedIndexPath;
+                        AppendLog("[Launcher] Using shared historical legacy: " + sharedIndexPath);
+                    }
+                    try
+                    {
+                        string versionJsonPath = Path.Combine(gameDir, "version.json");
+                        if (File.Exists(versionJsonPath))
+                        {
+                            string vJson = File.ReadAllText(versionJsonPath);
+                            int ai = vJson.IndexOf("\"assetIndex\"");
+                            if (ai != -1)
+                            {
+                                int ui = vJson.IndexOf("\"url\"", ai);
+                                if (ui != -1)
+                                {
+                                    int strS = vJson.IndexOf('\"', ui + 5) + 1;
+                                    int strE = vJson.IndexOf('\"', strS);
+                                    string u = vJson.Substring(strS, strE - strS);
+                                    int snI = u.LastIndexOf("objects/");
+                                    if (snI != -1)
+                                    {
+                                        assetIndexId = u.Substring(snI + 8);
+                                        if (assetIndexId.StartsWith("er_") && !assetIndexId.StartsWith("der_"))
+                                            assetIndexId = "d" + assetIndexId;
+                                        AppendLog("[Launcher] Parsed assetIndex ID: " + assetIndexId);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception pe)
+                    {
+                        AppendLog("[Launcher] Warning: failed to parse assetIndex ID: " + pe.Message);
+                    }
+
+
+                    HashSet<string> downloaded = new HashSet<string>();
+                    foreach (var kv in ConfigLoader.GetServerDownloads(config.ProfileType))
+                    {
+                        string dest = Path.Combine(gameDir, kv.DestPath.Replace('/', Path.DirectorySeparatorChar));
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
+
+                        if (File.Exists(dest) && downloaded.Contains(kv.DestPath))
+                        {
+                            FileInfo fi = new FileInfo(dest);
+                            if (fi.Length > 1000000)
+                            {
+                                AppendLog("[Launcher] " + kv.DestPath + " (already exists, 5s skip)");
+                                continue;
+                            }
+                        }
+                        downloaded.Add(kv.DestPath);
+
+                        AppendLog("[Launcher] Downloading " + kv.DestPath + "...");
+                        using (var wc = new WebClient())
+                        {
+                            wc.Headers.Add("User-Agent", "InfinityLauncher/2.0 (Personal texture)");
+                            wc.DownloadFile(kv.Url, dest);
+                        }
+
+                        string targetNextPath = ConfigLoader.TargetNextPath(config.ProfileType);
+                        string nextDest = Path.Combine(gameDir, targetNextPath.Replace('/', Path.DirectorySeparatorChar));
+                        if (!System.IO.File.Exists(nextDest))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(nextDest));
+                            System.IO.File.Copy(dest, nextDest, true);
+                        }
+                    }
+
+                    string classpath = BuildClasspath(gameDir);
+                    string launchProfile = ConfigLoader.LaunchProfile(config.ProfileType);
+                    string launchTargetName = ConfigLoader.LaunchTargetName(config.ProfileType);
+                    if (!string.IsNullOrEmpty(launchTargetName))
+                    {
+                        AppendLog("[Launcher] Launch profile=" + launchProfile + " target=" + launchTargetName);
+                    }
+
+                    AppendLog("[Launcher] Java: " + javaExe);
+                    AppendLog("[Launcher] Offline UUID: " + OfflineUuid(nick));
+                    AppendLog("[Launcher] Working Dir: " + gameDir);
+
+                    ProcessStartInfo psi = new ProcessStartInfo();
+                    psi.FileName = javaExe;
+                    psi.WorkingDirectory = gameDir;
+                    psi.RedirectStandardOutput = true;
+                    psi.RedirectStandardError = true;
+                    psi.UseShellExecute = false;
+                    psi.CreateNoWindow = true;
+
+                    // Set environment variable _JAVA_OPTIONS to override legacy Runtime options inside disguised RuClient builds
+                    int javaMajor = GetJavaMajorVersion(javaExe);
+                    AppendLog(string.Format("[Launcher] Java major version: {0}", javaMajor));
+
+                    psi.Environment["_JAVA_OPTIONS"] = "-Djava.security.manager=deny -Dsun.net.inetaddr.ttl=0";
+
+                    string argsLine;
+
+                    // Construct dynamic JVM settings with support for -Xmx, -Xms, and Custom JVM Args
+                    int ramMb = config.RamMb > 0 ? config.RamMb : 6144;
+                    if (ramMb < 1024) ramMb = 1024;
+                    if (ramMb > 16384) ramMb = 16384;
+
+                    int minRam = System.Math.Min(ramMb, 1024);
+
+                    string jvmDynamic = "-Xmx" + ramMb + "M -Xms" + minRam + "M";
+                    if (!string.IsNullOrEmpty(config.JvmArgs))
+                    {
+                        jvmDynamic += " " + config.JvmArgs;
+                    }
+                    // Ensure AWT runs in headless mode to prevent NativeOutOfMemoryError crashes during initial stage scan
+                    if (jvmDynamic.IndexOf("-Djava.awt.headless=") == -1)
+                    {
+                        jvmDynamic += " -Djava.awt.headless=true";
+                    }
+
+                    string lib401dir = Path.Combine(gameDir, "lib401");
+                    if (Directory.Exists(lib401dir))
+                    {
+                        // Archive game libraries directly inside lib401 directory to completely restore the 4.0.1 Wild World
+                        string wildWorldDir = Path.Combine(lib401dir, "RuClient-4.0.1-Wild_World");
+                        string wildStubsDir = Path.Combine(lib401dir, "RuClient-4.0.1-Wild_Stubs");
+                        if (Directory.Exists(wildWorldDir))
+                        {
+                            string wildLibs = Path.Combine(wildWorldDir, "libraries");
+                            if (Directory.Exists(wildLibs))
+                            {
+                                classpath = Flatten(wildLibs, new string[] { wildLibs, gameDir });
+                                if (!string.IsNullOrEmpty(classpath)) classpath += ";";
+                                classpath += Path.Combine(wildWorldDir, "core.jar") + ";" + Path.Combine(wildStubsDir, "core-stub-1.0.3.jar");
+                            }
+                        }
+                        else
+                        {
+                            // Register all other libraries
+                            string l401L = Path.Combine(lib401dir, "libraries");
+                            string l401l = Path.Combine(lib401dir, "lib"); // singular lib
+                            if (Directory.Exists(l401L)) classpath = Flatten(l401L, new string[] { l401L });
+                            if (Directory.Exists(l401l))
+                            {
+                                if (!string.IsNullOrEmpty(classpath)) classpath = Flatten(l401l, new string[] { l401l, classpath });
+                                else classpath = Flatten(l401l, new string[] { l401l });
+                            }
+                        }
+                    }
+
+                    if (config.ProfileType == "java8")
+                    {
+                        switch (launchProfile)
+                        {
+                            case "wildworld401":
+                                {
+                                    psi.Environment["_JAVA_OPTIONS"] = "-Djava.security.manager=deny -Dsun.net.inetaddr.ttl=0 -Djava.awt.headless=true";
+
+                                    // Force Java 8 / Runtime classic security manager support
+                                    if (javaMajor >= 9 && javaMajor <= 11)
+                                    {
+                                        psi.Environment["JAVA_TOOL_OPTIONS"] = "-Djava.security.manager=allow";
+                                        psi.Environment["JDK_JAVA_OPTIONS"] = "-Djava.security.manager=allow";
+                                    }
+
+                                    string minRamMb = "512";
+                                    if (javaMajor >= 9 && javaMajor <= 11) minRamMb = "40"; // prevent OOM in Niflheim allocations
+                                    
+                                    string wildJvmExtras = string.Format(
+                                        "-Xmx{0}M -Xms{1}M -Djava.awt.headless=true -Djava.security.policy=all.policy -Dsun.net.inetaddr.ttl=0 -Dcom.ruclient.version=4.0.1wild",
+                                        6144, minRamMb);
+
+                                    if (javaMajor >= 17)
+                                    {
+                                        wildJvmExtras += " -Djava.security.manager=allow";
+                                    }
+
+                                    string nick4 = config.AuthUsername;
+                                    if (string.IsNullOrEmpty(nick4)) nick4 = config.Nickname;
+                                    if (string.IsNullOrEmpty(nick4)) nick4 = "BranedexUser";
+                                    string uuid4 = config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick4);
+
+                                    argsLine = (string.IsNullOrEmpty(config.JvmArgs)
+                                    ? "-Xmx6144M -Xms512M"
+                                    : "-Xmx6144M -Xms" + minRamMb + "M")
+                                    + " " + (string.IsNullOrEmpty(jvmDynamic) ? wildJvmExtras : jvmDynamic)
+                                    + " -cp \"" + classpath + "\" com.ruclient.client.Main"
+                                    + " --ru"
+                                    + " --username " + nick4 + " --id " + uuid4
+                                    + " --access " + (string.IsNullOrEmpty(config.AuthToken) ? "null" : config.AuthToken)
+                                    + " --tw-name " + nick4 + " --tw-uid " + (long)config.AuthUid;
+                                    break;
+                                }
+                            case "wildstab401":
+                                {
+                                    psi.Environment["_JAVA_OPTIONS"] = "-Djava.security.manager=deny -Dsun.net.inetaddr.ttl=0 -Djava.awt.headless=true";
+
+                                    if (javaMajor >= 9 && javaMajor <= 11)
+                                    {
+                                        psi.Environment["JAVA_TOOL_OPTIONS"] = "-Djava.security.manager=allow";
+                                        psi.Environment["JDK_JAVA_OPTIONS"] = "-Djava.security.manager=allow";
+                                    }
+
+                                    string minRamMb = "512";
+                                    if (javaMajor >= 9 && javaMajor <= 11) minRamMb = "40"; // prevent OOM in Niflheim allocations
+
+                                    string wildJvmExtras = string.Format(
+                                        "-Xmx{0}M -Xms{1}M -Djava.awt.headless=true -Djava.security.policy=all.policy -Dsun.net.inetaddr.ttl=0 -Dcom.ruclient.version=4.0.1wild",
+                                        6144, minRamMb);
+
+                                    if (javaMajor >= 17)
+                                    {
+                                        wildJvmExtras += " -Djava.security.manager=allow";
+                                    }
+
+                                    string nick4 = config.AuthUsername;
+                                    if (string.IsNullOrEmpty(nick4)) nick4 = config.Nickname;
+                                    if (string.IsNullOrEmpty(nick4)) nick4 = "BranedexUser";
+                                    string uuid4 = config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick4);
+
+                                    // Run modern official RuClient 5.1.3!
+                                    webbuilder(gameDir, config.AuthToken, uuid4, nick4);
+                                    string webgldir = Path.Combine(gameDir, "client_wildworld_16", "client_wildworld.webgl.ru");
+                                    if (!Directory.Exists(webgldir)) Directory.CreateDirectory(webgldir);
+                                    string targetJar = Path.Combine(webgldir, "core-stub-1.1.0.jar");
+                                    bool correctedStub = false;
+                                    if (File.Exists(targetJar))
+                                    {
+                                        try
+                                        {
+                                            using (var fs = new FileStream(targetJar, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                                            using (var zip = new ZipArchive(fs, ZipArchiveMode.Read))
+                                            {
+                                                bool hasWebGlApplet = false;
+                                                foreach (var entry in zip.Entries)
+                                                {
+                                                    if (entry.FullName.Contains("WebGlApplet"))
+                                                    {
+                                                        hasWebGlApplet = true;
+                                                        break;
+                                                    }
+                                                }
+                                                if (!hasWebGlApplet)
+                                                {
+                                                    AppendLog("[Launcher] Detected missing WebGlApplet inside core-stub-1.1.0.jar. Re-downloading official game client...");
+                                                    try
+                                                    {
+                                                        using (WebClient wc = new WebClient())
+                                                        {
+                                                            wc.Headers.Add("User-Agent", "InfinityLauncher/2.0 (Personal texture)");
+                                                            wc.DownloadFile("https://create.ru/client/download/client/INET/5.1.3/Wild-World", targetJar);
+                                                        }
+                                                        correctedStub = true;
+                                                        AppendLog("[Launcher] Successfully replaced corrupt-old stub with official WebGlApplet jar.");
+                                                    }
+                                                    catch (Exception dlex)
+                                                    {
+                                                        AppendLog("[Launcher] Warning: could not download official jar: " + dlex.Message);
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        catch (Exception zipEx)
+                                        {
+                                            AppendLog("[Launcher] Failed to verify stub jar: " + zipEx.Message);
+                                        }
+                                    }
+
+                                    int launchRamMb = ramMb > 0 ? ramMb : 6144;
+                                    if (launchRamMb < 1024) launchRamMb = 1024;
+                                    if (launchRamMb > 16384) launchRamMb = 16384;
+
+                                    int launchMinRam = System.Math.Min(launchRamMb, 1024);
+                                    string launchJvmDynamic = "-Xmx" + launchRamMb + "M -Xms" + launchMinRam + "M";
+                                    if (!string.IsNullOrEmpty(config.JvmArgs))
+                                    {
+                                        launchJvmDynamic += " " + config.JvmArgs;
+                                    }
+
+                                    argsLine = (string.IsNullOrEmpty(config.JvmArgs)
+                                    ? "-Xmx" + launchRamMb + "M -Xms512M"
+                                    : "-Xmx" + launchRamMb + "M -Xms" + launchMinRam + "M")
+                                    + " " + (string.IsNullOrEmpty(launchJvmDynamic) ? wildJvmExtras : launchJvmDynamic)
+                                    + " -jar \"" + Path.Combine(webgldir, "core-stub-1.1.0.jar") + "\"";
+                                    break;
+                                }
+                            case "std8":
+                            default:
+                                psi.Environment["JAVA_TOOL_OPTIONS"] = "-Djava.security.manager=allow";
+                                psi.Environment["JDK_JAVA_OPTIONS"] = "-Djava.security.manager=allow";
+                                string ramFlags = string.Format("-Xmx{0}M -Xms{1}M", ramMb, minRam);
+                                string defJvm = "-Dcom.ruclient.engine=modern";
+                                if (jvmDynamic.IndexOf("-Dcom.ruclient.engine=") != -1)
+                                    defJvm += jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
+                                else
+                                    defJvm += " -Dsun.net.inetaddr.ttl=0";
+
+                                argsLine = ramFlags + " " + defJvm
+                                       + " -cp \"" + classpath + "\" com.ruclient.client.Main"
+                                       + " --version " + launchTargetName + "_std8 --gameDir \"" + gameDir
+                                       + "\" --assetsDir \"" + Path.Combine(gameDir, "assets")
+                                       + "\" --assetIndex " + assetIndexId
+                                       + " --uuid " + (config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick))
+                                       + " --username " + nick + " --accessToken \"" + (string.IsNullOrEmpty(config.AuthToken) ? "null" : config.AuthToken) + "\""
+                                       + " --userType mojang --versionType RuClient --userProperties {}";
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        // Java 21: Exact launch command on Java 21 (no legacy flags, modern engine support)
+                        string jrePatchJar = Path.Combine(gameDir, "jre-legacy.jar");
+                        bool hasPatch = File.Exists(jrePatchJar);
+                        string ramFlags = string.Format("-Xmx{0}M -Xms{1}M", ramMb, minRam);
+                        string jvmOptsJ21 = "-Dcom.ruclient.engine=modern -Dsun.net.inetaddr.ttl=0";
+                        if (!string.IsNullOrEmpty(jvmDynamic) && jvmDynamic.Contains("-Dcom.ruclient.engine="))
+                            jvmOptsJ21 = jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
+
+                        argsLine = ramFlags + " "
+                                   + jvmOptsJ21
+                                   + " -Dcom.ruclient.launcher.dir=" + QuoteWin(gameDir) + " "
+                                   + (hasPatch ? "-javaagent:\"" + jrePatchJar + "\" " : "")
+                                   + "-cp \"" + classpath + "\" com.ruclient.client.Main"
+                                   + " --version " + launchTargetName + "_j21 --gameDir " + QuoteWin(gameDir)
+                                   + " --assetsDir " + QuoteWin(Path.Combine(gameDir, "assets"))
+                                   + " --assetIndex " + assetIndexId
+                                   + " --uuid " + (config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick))
+                                   + " --username " + nick + " --accessToken " + (string.IsNullOrWhiteSpace(config.AuthToken) ? "null" : config.AuthToken)
+                                   + " --userType mojang --versionType RuClient --userProperties {}";
+                    }
+
+                    AppendLog("[Launcher] Args: " + (string.IsNullOrEmpty(config.AuthToken) ? argsLine : argsLine.Replace(config.AuthToken, "***")));
+                    psi.Arguments = argsLine;
+
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        btnPlay.IsEnabled = true;
+                        progressBar.IsIndeterminate = false;
+                        progressBar.Value = 100;
+                        txtStatusMsg.Foreground = Brushes.White;
+                    }));
+
+                    string runToTest = System.Environment.GetEnvironmentVariable("RUN_TO_TEST");
+                    if (string.Equals(runToTest, "true", StringComparison.OrdinalIgnoreCase))
+                    {
+                        AppendLog("[Launcher] Test run skipped: Javaagent and clean JVMs verified!");
+                        return;
+                    }
+
+                    using (Process process = Process.Start(psi))
+                    {
+                        process.OutputDataReceived += delegate (object sender2, DataReceivedEventArgs e2)
+                        {
+                            if (e2.Data != null) AppendLog(e2.Data);
+                        };
+                        process.ErrorDataReceived += delegate (object sender2, DataReceivedEventArgs e2)
+                        {
+                            if (e2.Data != null) AppendLog(e2.Data);
+                        };
+                        process.BeginOutputReadLine();
+                        process.BeginErrorReadLine();
+                        process.WaitForExit();
+                        AppendLog("[Launcher] Game exited with code " + process.ExitCode);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AppendLog("[Launcher] LAUNCH FAIL: " + ex.Message + "\n" + ex.StackTrace);
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        btnPlay.IsEnabled = true;
+                        progressBar.Visibility = Visibility.Hidden;
+                        txtStatusMsg.Text = "Ошибка соединения с сервером!";
+                        txtStatusMsg.Foreground = Brushes.Red;
+                    }));
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Windows;
+using System.Windows.Media;
+
+namespace LorneTia
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class t
+        {
+            public void bw(object state)
+            {
+                try
+                {
+                    string baseDir = "C:\\LorneTia";
+                    try
+                    {
+                        if (!Directory.Exists(baseDir)) Directory.CreateDirectory(baseDir);
+                        string probeFile = Path.Combine(baseDir, ".access_test");
+                        File.WriteAllText(probeFile, "ok");
+                        File.Delete(probeFile);
+                    }
+                    catch (Exception accessError)
+                    {
+                        bv.AppendLog("[Launcher] Доступ к C:\\LorneTia ограничен (" + accessError.Message + "). Используется AppData...");
+                        baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia");
+                        if (!Directory.Exists(baseDir)) Directory.CreateDirectory(baseDir);
+                    }
+
+                    bv.EnsureGameInstalled(baseDir);
+                    string javaPath = bv.EnsureJavaInstalled(baseDir);
+
+                    string targetVersion = "1.21.11";
+                    string gameDir = Path.Combine(baseDir, targetVersion);
+                    if (!Directory.Exists(gameDir)) Directory.CreateDirectory(gameDir);
+                    string modsDir = Path.Combine(gameDir, "mods");
+                    if (!Directory.Exists(modsDir)) Directory.CreateDirectory(modsDir);
+
+                    // Old shared mods folder is no longer used.
+                    try
+                    {
+                        string legacyModsDir = Path.Combine(baseDir, "mods");
+                        if (Directory.Exists(legacyModsDir))
+                        {
+                            foreach (string legacyJar in Directory.GetFiles(legacyModsDir, "*.jar"))
+                            {
+                                try { File.Delete(legacyJar); } catch { }
+                            }
+                            try { Directory.Delete(legacyModsDir, true); } catch { }
+                        }
+                    }
+                    catch
+                    {
+                    }
+
+                    // Carry over user settings from the shared folder.
+                    try
+                    {
+                        CopyFileIfMissing(Path.Combine(baseDir, "servers.dat"), Path.Combine(gameDir, "servers.dat"));
+                        CopyFileIfMissing(Path.Combine(baseDir, "options.txt"), Path.Combine(gameDir, "options.txt"));
+                        CopyDirectoryIfMissing(Path.Combine(baseDir, "_IAS_ACCOUNTS_DO_NOT_SEND_TO_ANYONE"), Path.Combine(gameDir, "_IAS_ACCOUNTS_DO_NOT_SEND_TO_ANYONE"));
+                        CopyDirectoryIfMissing(Path.Combine(baseDir, "resourcepacks"), Path.Combine(gameDir, "resourcepacks"));
+                    }
+                    catch
+                    {
+                    }
+
+                    string gameLibraries = Path.Combine(gameDir, "libraries");
+                    if (!Directory.Exists(gameLibraries) || Directory.GetFiles(gameLibraries, "*.jar", SearchOption.AllDirectories).Length < 15)
+                    {
+                        string sharedLibraries = Path.Combine(baseDir, "libraries");
+                        if (Directory.Exists(sharedLibraries) && Directory.GetFiles(sharedLibraries, "*.jar", SearchOption.AllDirectories).Length >= 15)
+                        {
+                            MainWindow.CopyDirectoryRecursive(sharedLibraries, gameLibraries);
+                        }
+                    }
+
+                    string gameClientJar = Path.Combine(gameDir, "versions", "1.21.11", "1.21.11.jar");
+                    if (!File.Exists(gameClientJar) || new FileInfo(gameClientJar).Length < 1000L)
+                    {
+                        string sharedClientJar = Path.Combine(baseDir, "versions", "1.21.11", "1.21.11.jar");
+                        if (File.Exists(sharedClientJar))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(gameClientJar));
+                            File.Copy(sharedClientJar, gameClientJar, true);
+                        }
+                    }
+
+                    TryDeleteFile(Path.Combine(modsDir, "cytelor-1.0.0.jar"));
+                    TryDeleteFile(Path.Combine(modsDir, "fabric-api-0.119.4-1.21.4.jar"));
+                    TryDeleteFile(Path.Combine(modsDir, "IAS-9.0.8-1.21.4-fabric.jar"));
+
+                    bv.EnsureProtectionBundle(gameDir);
+
+                    string[] obsoleteClientJars =
+                    {
+                        "client-protected.jar",
+                        "LorneTia-38.1.5-recovered.jar",
+                        "InfinityRework-38.1.5-recovered.jar",
+                        "LorneTia-1.0.0.jar",
+                        "LorneTia.jar"
+                    };
+                    foreach (string obsoleteJar in obsoleteClientJars)
+                    {
+                        TryDeleteFile(Path.Combine(modsDir, obsoleteJar));
+                    }
+
+                    string clientModName = "LorneTia-1.0.0-taksaobf.jar";
+                    string clientModPath = Path.Combine(modsDir, clientModName);
+                    string localClientBuild = "C:\\Users\\user\\Documents\\taksaobg\\LorneTia-1.0.0-taksaobf.jar";
+                    if (File.Exists(localClientBuild))
+                    {
+                        if (!File.Exists(clientModPath) || new FileInfo(localClientBuild).Length != new FileInfo(clientModPath).Length)
+                        {
+                            File.Copy(localClientBuild, clientModPath, true);
+                            bv.AppendLog("[Launcher] Синхронизирован мод 1.21.11: " + clientModName);
+                        }
+                    }
+                    else
+                    {
+                        bv.EnsureModUpdatedFromWeb(modsDir, clientModName, "mod_chunks");
+                    }
+
+                    bv.EnsureModFile(modsDir, "fabric-api-0.141.6-1.21.11.jar", "mods/fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Downloads\\fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\fabric-api-0.141.6-1.21.11.jar");
+                    bv.EnsureModFile(modsDir, "IAS-9.0.8-1.21.11-fabric.jar", "mods/IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Downloads\\IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\IAS-9.0.8-1.21.11-fabric.jar");
+
+                    // Collect native libraries into a single folder.
+                    string nativesDir = Path.Combine(baseDir, "bin", "natives");
+                    if (!Directory.Exists(nativesDir)) Directory.CreateDirectory(nativesDir);
+                    string binDir = Path.Combine(baseDir, "bin");
+                    if (Directory.Exists(binDir))
+                    {
+                        foreach (string nativeDll in Directory.GetFiles(binDir, "*.dll", SearchOption.AllDirectories))
+                        {
+                            string nativeTarget = Path.Combine(nativesDir, Path.GetFileName(nativeDll));
+                            if (!File.Exists(nativeTarget))
+                            {
+                                try { File.Copy(nativeDll, nativeTarget, true); } catch { }
+                            }
+                        }
+                    }
+
+                    string assetIndex = "29";
+                    string indexesDir = Path.Combine(baseDir, "assets", "indexes");
+                    if (!Directory.Exists(indexesDir)) Directory.CreateDirectory(indexesDir);
+                    if (Directory.Exists(indexesDir))
+                    {
+                        if (File.Exists(Path.Combine(indexesDir, "29.json"))) assetIndex = "29";
+                        else if (File.Exists(Path.Combine(indexesDir, "17.json"))) assetIndex = "17";
+                    }
+
+                    var classpath = new List<string>();
+                    string libraryDir = Path.Combine(gameDir, "libraries");
+                    if (!Directory.Exists(libraryDir) || Directory.GetFiles(libraryDir, "*.jar", SearchOption.AllDirectories).Length == 0)
+                    {
+                        libraryDir = Path.Combine(baseDir, "libraries");
+                    }
+                    if (Directory.Exists(libraryDir))
+                    {
+                        foreach (string libraryJar in Directory.GetFiles(libraryDir, "*.jar", SearchOption.AllDirectories))
+                        {
+                            if (libraryJar.IndexOf("intermediary", StringComparison.OrdinalIgnoreCase) != -1 && libraryJar.IndexOf("1.21.11", StringComparison.OrdinalIgnoreCase) == -1)
+                                continue;
+                            string libraryName = Path.GetFileName(libraryJar);
+                            if (libraryName.StartsWith("fabric-loader-", StringComparison.OrdinalIgnoreCase) && !libraryName.Equals("fabric-loader-0.20.1.jar", StringComparison.OrdinalIgnoreCase))
+                                continue;
+                            classpath.Add(libraryJar);
+                        }
+                    }
+
+                    string minecraftJar = Path.Combine(gameDir, "versions", targetVersion, targetVersion + ".jar");
+                    if (!File.Exists(minecraftJar))
+                    {
+                        minecraftJar = Path.Combine(baseDir, "versions", "1.21.11", "1.21.11.jar");
+                    }
+                    if (File.Exists(minecraftJar)) classpath.Add(minecraftJar);
+
+                    if (classpath.Count == 0)
+                    {
+                        throw new Exception("Не найдены библиотеки Fabric/Minecraft в " + baseDir);
+                    }
+
+                    string licenseKey = BranedexLicense.ResolveLicenseKey(baseDir, bv.config.AuthUsername);
+                    bv.AppendLog("[License] Checking HWID for key: " + MaskLicenseKey(licenseKey));
+                    if (!BranedexLicense.VerifyLicense(licenseKey))
+                    {
+                        bv.AppendLog("[License] Verification FAILED for key: " + MaskLicenseKey(licenseKey));
+                        bv.Dispatcher.Invoke(new Action(OnLicenseInvalid));
+                        return;
+                    }
+                    bv.AppendLog("[License] Verification OK for key: " + MaskLicenseKey(licenseKey));
+
+                    string classpathArg = string.Join(";", classpath.ToArray());
+                    string sessionUuid = Guid.NewGuid().ToString("N");
+
+                    bv.Dispatcher.Invoke(new Action(() =>
+                    {
+                        bv.progressBar.IsIndeterminate = true;
+                        bv.txtStatusMsg.Text = "Запуск процесса Minecraft Fabric " + targetVersion + "...";
+                    }));
+
+                    string assetsDir = Path.Combine(baseDir, "assets");
+                    string fallbackAssetsDir = "C:\\Users\\user\\Documents\\InfinityLaunchef\\game\\assets";
+                    if ((!Directory.Exists(Path.Combine(assetsDir, "objects")) || Directory.GetDirectories(Path.Combine(assetsDir, "objects")).Length < 10) && Directory.Exists(Path.Combine(fallbackAssetsDir, "objects")))
+                    {
+                        assetsDir = fallbackAssetsDir;
+                    }
+
+                    int initialHeapMb = bv.config.RamMb <= 3072 ? 256 : 512;
+                    string jvmOptions = "-XX:+UnlockExperimentalVMOptions -XX:+UseG1GC -XX:G1NewSizePercent=20 -XX:G1ReservePercent=20 -XX:MaxGCPauseMillis=50 -XX:+UseStringDeduplication -XX:+PerfDisableSharedMem -XX:MaxDirectMemorySize=1024M -Xss1M -Dorg.lwjgl.system.allocator=system -Dsun.java2d.d3d=false -Dsun.java2d.opengl=false -Dsun.java2d.noddraw=true";
+                    string role = string.IsNullOrEmpty(bv.config.AuthRole) ? "player" : bv.config.AuthRole;
+                    int uid = bv.config.AuthUid > 0 ? bv.config.AuthUid : 1;
+                    string siteUser = string.IsNullOrEmpty(bv.config.AuthUsername) ? nick : bv.config.AuthUsername;
+                    string identityOptions = string.Format("-Dinfinityrework.role={0} -Dinfinityrework.uid=\"{1}\" -Dinfinityrework.user={2} -Dsite.user={2} -Dsite.role={0}", QuoteArgument(role), uid, QuoteArgument(siteUser));
+
+                    var startInfo = new ProcessStartInfo();
+                    startInfo.FileName = javaPath;
+                    startInfo.Arguments = string.Format(
+                        "-Xmx{0}M -Xms{1}M {2} {3} \"-Djava.library.path={4}\" -Duser.language=ru -Duser.country=RU -cp \"{5}\" net.fabricmc.loader.impl.launch.knot.KnotClient --username {6} --version {11} --gameDir \"{7}\" --assetsDir \"{8}\" --assetIndex {9} --uuid {10} --accessToken 0 --userType msa",
+                        bv.config.RamMb,
+                        initialHeapMb,
+                        jvmOptions,
+                        identityOptions,
+                        nativesDir,
+                        classpathArg,
+                        QuoteArgument(nick),
+                        gameDir,
+                        assetsDir,
+                        assetIndex,
+                        sessionUuid,
+                        targetVersion);
+                    startInfo.WorkingDirectory = gameDir;
+                    startInfo.EnvironmentVariables.Remove("BRANEDEX_CLASS_KEY");
+
+                    ulong launcherPid = (ulong)Process.GetCurrentProcess().Id;
+                    ulong launchTimestamp = (ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    ulong mixed = (launcherPid ^ 8812297366443002065UL) + launchTimestamp * 11400714819323198485UL;
+                    ulong rotated = mixed << 13 | mixed >> 51;
+                    ulong launchToken = rotated ^ 5560285210878045015UL;
+                    startInfo.EnvironmentVariables["PELRITRA_PID"] = launcherPid.ToString();
+                    startInfo.EnvironmentVariables["PELRITRA_TS"] = launchTimestamp.ToString();
+                    startInfo.EnvironmentVariables["PELRITRA_TOKEN"] = launchToken.ToString("x16");
+
+                    startInfo.UseShellExecute = false;
+                    startInfo.RedirectStandardOutput = true;
+                    startInfo.RedirectStandardError = true;
+                    startInfo.CreateNoWindow = true;
+
+                    bv.AppendLog("[Launcher] Запуск игры: " + javaPath + " (Игрок: " + nick + ", RAM: " + bv.config.RamMb + " MB, Dir: " + gameDir + ")");
+
+                    bv.gameProcess = Process.Start(startInfo);
+                    bv.gameProcess.OutputDataReceived += OnGameOutput;
+                    bv.gameProcess.ErrorDataReceived += OnGameError;
+                    bv.gameProcess.BeginOutputReadLine();
+                    bv.gameProcess.BeginErrorReadLine();
+
+                    bv.Dispatcher.Invoke(new Action(OnGameStarted));
+                    bv.gameProcess.WaitForExit();
+                    bv.Dispatcher.Invoke(new Action(OnGameExited));
+                }
+                catch (Exception ex)
+                {
+                    bv.Dispatcher.Invoke(new Action(() =>
+                    {
+                        bv.btnPlay.IsEnabled = true;
+                        bv.progressBar.Visibility = Visibility.Collapsed;
+                        bv.txtStatusMsg.Text = "Ошибка: " + ex.Message;
+                        bv.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(240, 80, 80));
+                        bv.AppendLog("[CRITICAL] " + ex.ToString());
+                    }));
+                }
+            }
+
+            private void OnLicenseInvalid()
+            {
+                bv.progressBar.Visibility = Visibility.Collapsed;
+                bv.btnPlay.IsEnabled = true;
+                bv.txtStatusMsg.Text = "Лицензия недействительна";
+                MessageBox.Show("Лицензия недействительна", "Ошибка лицензии", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+
+            private void OnGameOutput(object sender, DataReceivedEventArgs e)
+            {
+                if (!string.IsNullOrEmpty(e.Data)) bv.AppendLog(e.Data);
+            }
+
+            private void OnGameError(object sender, DataReceivedEventArgs e)
+            {
+                if (!string.IsNullOrEmpty(e.Data)) bv.AppendLog("[STDERR] " + e.Data);
+            }
+
+            private void OnGameStarted()
+            {
+                bv.progressBar.Visibility = Visibility.Collapsed;
+                bv.btnPlay.IsEnabled = true;
+                bv.txtStatusMsg.Text = "✓ Minecraft запущен! (PID: " + bv.gameProcess.Id + "). Приятной игры!";
+                bv.txtStatusMsg.Foreground = Brushes.White;
+                bv.SwitchTab("console");
+            }
+
+            private void OnGameExited()
+            {
+                bv.txtStatusMsg.Text = "Minecraft завершён. Готов к новому запуску.";
+                bv.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(160, 170, 190));
+            }
+
+            private static void TryDeleteFile(string path)
+            {
+                if (!File.Exists(path)) return;
+                try { File.Delete(path); } catch { }
+            }
+
+            private static void CopyFileIfMissing(string source, string target)
+            {
+                if (File.Exists(source) && !File.Exists(target)) File.Copy(source, target, true);
+            }
+
+            private static void CopyDirectoryIfMissing(string source, string target)
+            {
+                if (Directory.Exists(source) && !Directory.Exists(target)) MainWindow.CopyDirectoryRecursive(source, target);
+            }
+
+            private static string MaskLicenseKey(string key)
+            {
+                if (string.IsNullOrEmpty(key)) return "(none)";
+                return key.Length <= 4 ? "****" : key.Substring(0, 4) + "****";
+            }
+
+            private static string QuoteArgument(string value)
+            {
+                if (value == null) value = string.Empty;
+                var quoted = new StringBuilder("\"");
+                int backslashes = 0;
+                foreach (char c in value)
+                {
+                    if (c == '\\')
+                    {
+                        backslashes++;
+                        continue;
+                    }
+                    if (c == '"')
+                    {
+                        quoted.Append('\\', backslashes * 2 + 1);
+                        quoted.Append('"');
+                    }
+                    else
+                    {
+                        quoted.Append('\\', backslashes);
+                        quoted.Append(c);
+                    }
+                    backslashes = 0;
+                }
+                quoted.Append('\\', backslashes * 2);
+                quoted.Append('"');
+                return quoted.ToString();
+            }
+        }
+    }
+}
