@@ -52,6 +52,10 @@ namespace LorneTia
                     cfg.AuthRole = ExtractJsonString(json, "AuthRole", "player");
                     cfg.AuthUid = ExtractJsonInt(json, "AuthUid", 0);
                     cfg.AuthSub = ExtractJsonString(json, "AuthSub", "");
+                    cfg.AuthExpiresAt = ExtractJsonString(json, "AuthExpiresAt", "");
+                    cfg.ProfileType = ExtractJsonString(json, "ProfileType", "fabric");
+                    cfg.GithubMirrorPrefix = ExtractJsonString(json, "GithubMirrorPrefix", "");
+                    cfg.CustomMirrorURL = ExtractJsonString(json, "CustomMirrorURL", "");
 
                     // A uid of 0 counts as signed out, and 0 is also what a missing or unparsable
                     // AuthUid yields.
@@ -99,6 +103,10 @@ namespace LorneTia
                     "  \"AuthUsername\": \"" + Escape(AuthUsername) + "\"," + "\n" +
                     "  \"AuthRole\": \"" + Escape(AuthRole) + "\"," + "\n" +
                     "  \"AuthUid\": " + AuthUid + "," + "\n" +
+                    "  \"AuthExpiresAt\": \"" + Escape(AuthExpiresAt) + "\"," + "\n" +
+                    "  \"ProfileType\": \"" + Escape(ProfileType) + "\"," + "\n" +
+                    "  \"GithubMirrorPrefix\": \"" + Escape(GithubMirrorPrefix) + "\"," + "\n" +
+                    "  \"CustomMirrorURL\": \"" + Escape(CustomMirrorURL) + "\"," + "\n" +
                     "  \"AuthSub\": \"" + Escape(AuthSub) + "\"" + "\n" +
                     "}";
                 // Write failures are swallowed, so the settings are simply not saved.
@@ -124,10 +132,12 @@ namespace LorneTia
                 if (keyIndex == -1) return defVal;
                 int startQuote = json.IndexOf("\"", keyIndex + keyPattern.Length);
                 if (startQuote == -1) return defVal;
-                int endQuote = json.IndexOf("\"", startQuote + 1);
-                if (endQuote == -1) return defVal;
-                // The value runs from the first quote after the key to the next quote. The two
-                // replacements undo exactly what Escape adds.
+                // A quote that Escape preceded with a backslash belongs to the value.
+                int endQuote = startQuote + 1;
+                while (endQuote < json.Length && json[endQuote] != '"') endQuote += json[endQuote] == '\\' ? 2 : 1;
+                if (endQuote >= json.Length) return defVal;
+                // The value runs from the first quote after the key to the next unescaped quote.
+                // The two replacements undo exactly what Escape adds.
                 return json.Substring(startQuote + 1, endQuote - startQuote - 1).Replace("\\\\", "\\").Replace("\\\"", "\"");
             }
             catch { return defVal; }
@@ -166,7 +176,12 @@ namespace LorneTia
         public string AuthRole = "player";
         public int AuthUid = 0;
         public string AuthSub = "";
+        public string AuthExpiresAt = "";
         public bool IsLoggedIn = false;
+
+        public string ProfileType = "fabric";
+        public string GithubMirrorPrefix = "";
+        public string CustomMirrorURL = "";
     }
 
     public class AuthResponse
