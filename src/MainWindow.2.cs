@@ -17,6 +17,144 @@ namespace LorneTia
     public partial class MainWindow : Window
     {
         /// <summary>
+        /// Builds the window in code: the login and dashboard sidebars share the left column, the
+        /// right area holds the tab header with the status indicators over the settings and
+        /// console views, and the changelog modal lies over everything, collapsed.
+        /// </summary>
+        public MainWindow()
+        {
+            config = Config.Load();
+            Title = "LorneTia";
+            Width = 1040;
+            Height = 640;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            Background = new SolidColorBrush(Color.FromRgb(17, 26, 46));
+
+            Grid root = new Grid();
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
+            root.ColumnDefinitions.Add(new ColumnDefinition());
+
+            // ShowLogin and ShowDashboard decide which of the two sidebars is visible.
+            Grid sidebars = new Grid { Background = new SolidColorBrush(Color.FromRgb(25, 31, 45)) };
+            loginView = BuildLoginView();
+            dashboardView = BuildDashboardView();
+            sidebars.Children.Add(loginView);
+            sidebars.Children.Add(dashboardView);
+            root.Children.Add(sidebars);
+
+            DockPanel content = new DockPanel { Margin = new Thickness(28, 30, 28, 28) };
+            Grid.SetColumn(content, 1);
+            DockPanel header = new DockPanel { LastChildFill = false, Margin = new Thickness(10, 0, 10, 24) };
+            DockPanel.SetDock(header, Dock.Top);
+            foreach (string[] tab in new[] { new[] { "Настройки", "settings" }, new[] { "Консоль", "console" } })
+            {
+                string tabName = tab[1];
+                Button btnTab = new Button
+                {
+                    Content = tab[0],
+                    FontSize = 14,
+                    FontWeight = FontWeights.SemiBold,
+                    Foreground = new SolidColorBrush(Color.FromRgb(166, 178, 200)),
+                    Background = System.Windows.Media.Brushes.Transparent,
+                    BorderThickness = new Thickness(0),
+                    Cursor = System.Windows.Input.Cursors.Hand,
+                    Margin = new Thickness(0, 0, 18, 0)
+                };
+                btnTab.Click += (s, e) => SwitchTab(tabName);
+                DockPanel.SetDock(btnTab, Dock.Left);
+                header.Children.Add(btnTab);
+            }
+            // Docked right in this order, the game indicator stands left of the Java one.
+            txtJavaStatus = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
+            txtGameStatus = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(txtJavaStatus, Dock.Right);
+            DockPanel.SetDock(txtGameStatus, Dock.Right);
+            header.Children.Add(txtJavaStatus);
+            header.Children.Add(txtGameStatus);
+            content.Children.Add(header);
+
+            Grid views = new Grid();
+            settingsView = BuildSettingsView();
+            views.Children.Add(settingsView);
+            txtConsole = new TextBox
+            {
+                IsReadOnly = true,
+                Visibility = Visibility.Collapsed,
+                TextWrapping = System.Windows.TextWrapping.Wrap,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                FontFamily = new FontFamily("Consolas"),
+                FontSize = 11.5,
+                Foreground = new SolidColorBrush(Color.FromRgb(160, 175, 200)),
+                Background = new SolidColorBrush(Color.FromRgb(25, 31, 45)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(10, 8, 10, 8)
+            };
+            views.Children.Add(txtConsole);
+            content.Children.Add(views);
+            root.Children.Add(content);
+
+            // The modal covers both columns. btnViewChangelog shows it; its close button, ShowLogin
+            // and ShowDashboard hide it.
+            changelogModal = new Grid { Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)), Visibility = Visibility.Collapsed };
+            Grid.SetColumnSpan(changelogModal, 2);
+            StackPanel modalPanel = new StackPanel();
+            modalPanel.Children.Add(new TextBlock
+            {
+                Text = "Список изменений",
+                FontSize = 18,
+                FontWeight = FontWeights.Bold,
+                Foreground = System.Windows.Media.Brushes.White
+            });
+            modalPanel.Children.Add(new TextBlock
+            {
+                Text = "Текущая версия: 1.0.1",
+                FontSize = 13,
+                Foreground = new SolidColorBrush(Color.FromRgb(142, 190, 254)),
+                Margin = new Thickness(0, 6, 0, 18)
+            });
+            Button btnCloseChangelog = new Button
+            {
+                Height = 34,
+                Content = "Закрыть",
+                FontSize = 12,
+                FontWeight = FontWeights.SemiBold,
+                Foreground = new SolidColorBrush(Color.FromRgb(180, 195, 220)),
+                Background = new SolidColorBrush(Color.FromArgb(20, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Cursor = System.Windows.Input.Cursors.Hand
+            };
+            btnCloseChangelog.Click += (s, e) => { changelogModal.Visibility = Visibility.Collapsed; };
+            modalPanel.Children.Add(btnCloseChangelog);
+            changelogModal.Children.Add(new Border
+            {
+                Width = 420,
+                Background = new SolidColorBrush(Color.FromRgb(25, 31, 45)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(24),
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = modalPanel
+            });
+            root.Children.Add(changelogModal);
+
+            Content = root;
+            SwitchTab("settings");
+            if (config.IsLoggedIn)
+            {
+                ShowDashboard();
+            }
+            else
+            {
+                ShowLogin();
+                UpdateStatusIndicators();
+            }
+        }
+
+        /// <summary>
         /// Input is checked on the UI thread, and the request then runs on a thread-pool thread.
         /// Every exit path after the button is disabled must re-enable btnDoLogin and collapse
         /// prgLogin, or the form stays locked.
@@ -91,8 +229,8 @@ namespace LorneTia
                     }));
 
                     // The JSON body is built by string concatenation. Both values pass through
-                    // LauncherForm.Sj before being placed between the quotes.
-                    HttpWebRequest req = LauncherForm.EC(apiBase, "auth/login.php", "POST", "{\"username\":\"" + LauncherForm.Sj(u) + "\",\"password\":\"" + LauncherForm.Sj(p) + "\"}", container);
+                    // Config.Escape before being placed between the quotes.
+                    HttpWebRequest req = LauncherForm.EC(apiBase, "auth/login.php", "POST", "{\"username\":\"" + Config.Escape(u) + "\",\"password\":\"" + Config.Escape(p) + "\"}", container);
                     // A null request is treated as a failure to reach the server. The user is then
                     // offered a local identity instead of the invalid-credentials message.
                     if (req == null)
@@ -223,6 +361,44 @@ namespace LorneTia
             UpdateStatusIndicators();
         }
 
+        private void SwitchTab(string tab)
+        {
+            settingsView.Visibility = tab == "settings" ? Visibility.Visible : Visibility.Collapsed;
+            txtConsole.Visibility = tab == "console" ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Callable from any thread: the line reaches the console and launcher_debug.log on the UI
+        /// thread, so lines from several threads never write the file at once.
+        /// </summary>
+        private void AppendLog(string line)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                txtConsole.AppendText(line + "\n");
+                txtConsole.ScrollToEnd();
+                try
+                {
+                    string logPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Config.GetConfigPath()), "launcher_debug.log");
+                    File.AppendAllText(logPath, DateTime.Now.ToString("HH:mm:ss") + " " + line + "\r\n");
+                }
+                catch { }
+            }));
+        }
+
+        /// <summary>
+        /// The header's indicators: the accent colour when the game or Java is there, red when not.
+        /// </summary>
+        private void UpdateStatusIndicators()
+        {
+            bool installed = IsGameInstalled(config.GameDir);
+            txtGameStatus.Text = installed ? "● Игра установлена" : "● Игра не установлена";
+            txtGameStatus.Foreground = new SolidColorBrush(installed ? Color.FromRgb(142, 190, 254) : Color.FromRgb(255, 95, 95));
+            bool javaFound = ResolveJava() != null;
+            txtJavaStatus.Text = javaFound ? "● Java найдена" : "● Java не найдена";
+            txtJavaStatus.Foreground = new SolidColorBrush(javaFound ? Color.FromRgb(142, 190, 254) : Color.FromRgb(255, 95, 95));
+        }
+
         private void UpdateUserProfile()
         {
             if (txtStatusMsg != null)
@@ -342,6 +518,9 @@ namespace LorneTia
                 // totalRamMb is captured by the closure, so the label keeps the total from build
                 // time. The value is cast to int for display.
                 if (txtRamVal != null) txtRamVal.Text = ((int)e.NewValue) + " / " + totalRamMb;
+                // Saved like the settings' inputs, so both launch flows use the chosen RAM.
+                config.RamMb = (int)e.NewValue;
+                config.Save();
             };
             sidebar.Children.Add(sliderRam);
 
@@ -755,6 +934,40 @@ namespace LorneTia
 
             grid.Children.Add(panel);
             return grid;
+        }
+
+        /// <summary>
+        /// A label in the style of the login view's.
+        /// </summary>
+        private TextBlock CreateFormLabel(string text)
+        {
+            return new TextBlock
+            {
+                Text = text,
+                FontSize = 11.5,
+                Foreground = new SolidColorBrush(Color.FromRgb(160, 175, 200)),
+                Margin = new Thickness(0, 0, 0, 4)
+            };
+        }
+
+        /// <summary>
+        /// A text box that carries the login view's input frame itself, since the settings view
+        /// adds it without a Border around it.
+        /// </summary>
+        private TextBox CreateSettingInput(string value)
+        {
+            return new TextBox
+            {
+                Text = value,
+                Background = new SolidColorBrush(Color.FromRgb(25, 31, 45)),
+                Foreground = System.Windows.Media.Brushes.White,
+                FontSize = 13,
+                BorderBrush = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(10, 8, 10, 8),
+                Margin = new Thickness(0, 0, 0, 12),
+                CaretBrush = System.Windows.Media.Brushes.White
+            };
         }
     }
 }

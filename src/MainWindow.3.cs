@@ -10,6 +10,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace LorneTia
 {
@@ -27,6 +30,17 @@ namespace LorneTia
             public ulong ullTotalVirtual;
             public ulong ullAvailVirtual;
             public ulong ullAvailExtendedVirtual;
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GlobalMemoryStatusEx([In, Out] MEMORYSTATUSEX lpBuffer);
+
+        private static int GetTotalSystemRamMb()
+        {
+            MEMORYSTATUSEX status = new MEMORYSTATUSEX();
+            if (GlobalMemoryStatusEx(status)) return (int)(status.ullTotalPhys / (1024 * 1024));
+            return 4096;
         }
 
         private static string ResolveEntryPath(string baseDir, string entryName)
@@ -127,6 +141,24 @@ namespace LorneTia
                 AppendLog("[Launcher] Ошибка установки компонентов " + chunkFolder + ": " + ex.Message);
                 return false;
             }
+        }
+
+        private static void CopyDirectoryRecursive(string source, string target)
+        {
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(source))
+                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+            foreach (string dir in Directory.GetDirectories(source))
+                CopyDirectoryRecursive(dir, Path.Combine(target, Path.GetFileName(dir)));
+        }
+
+        // The same threshold of 15 jars as the shared libraries check in the Fabric flow.
+        private static bool IsGameInstalled(string gameDir)
+        {
+            string libraries = Path.Combine(gameDir, "libraries");
+            return Directory.Exists(libraries)
+                && Directory.GetFiles(libraries, "*.jar", SearchOption.AllDirectories).Length >= 15
+                && Directory.Exists(Path.Combine(gameDir, "assets"));
         }
 
         private bool EnsureGameInstalled(string gameDir)
@@ -342,6 +374,141 @@ namespace LorneTia
             throw new Exception("Не удалось найти java.exe после распаковки Java 21.");
         }
 
+        /// <summary>
+        /// The custom path when that file exists, then the runtime that EnsureJavaInstalled
+        /// unpacks under either launch flow's folder, then JAVA_HOME, then PATH; null when none.
+        /// </summary>
+        private string ResolveJava()
+        {
+            if (!string.IsNullOrEmpty(config.CustomJavaPath) && File.Exists(config.CustomJavaPath)) return config.CustomJavaPath;
+
+            string[] gameDirs = { config.GameDir, "C:\\LorneTia", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia") };
+            foreach (string gameDir in gameDirs)
+            {
+                string runtimeDir = Path.Combine(gameDir, "runtime", "java-21");
+                if (!Directory.Exists(runtimeDir)) continue;
+                foreach (string unpacked in Directory.GetDirectories(runtimeDir))
+                {
+                    string java = Path.Combine(unpacked, "bin", "java.exe");
+                    if (File.Exists(java)) return java;
+                }
+            }
+
+            string javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
+            if (!string.IsNullOrEmpty(javaHome) && File.Exists(Path.Combine(javaHome, "bin", "java.exe"))) return Path.Combine(javaHome, "bin", "java.exe");
+
+            foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+            {
+                string java = Path.Combine(dir.Trim('"'), "java.exe");
+                if (File.Exists(java)) return java;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Reads the quoted version that -version prints: "1.8.0_x" is 8, "21.0.2" is 21, and
+        /// anything unreadable is 0.
+        /// </summary>
+        private static int GetJavaMajorVersion(string javaExe)
+        {
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo(javaExe, "-version")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardError = true,
+                    CreateNoWindow = true
+                };
+                using (Process p = Process.Start(psi))
+                {
+                    string output = p.StandardError.ReadToEnd();
+                    p.WaitForExit();
+                    Match m = Regex.Match(output, "version \"(?:1\\.)?(\\d+)");
+                    return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+                }
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// A legacy.json asset index of the game folder, or of its parent, the shared folder.
+        /// </summary>
+        private static string FindSharedLegacyIndex(string gameDir)
+        {
+            foreach (string dir in new[] { gameDir, Path.Combine(gameDir, "..") })
+            {
+                string index = Path.Combine(dir, "assets", "indexes", "legacy.json");
+                if (File.Exists(index)) return Path.GetFullPath(index);
+            }
+            return null;
+        }
+
+        private static string BuildClasspath(string gameDir)
+        {
+            return Flatten(Path.Combine(gameDir, "libraries"), new string[] { Path.Combine(gameDir, "core.jar") });
+        }
+
+        /// <summary>
+        /// Every jar under dir, then for each part every jar under it when it is a folder, or its
+        /// entries as they stand when it is a classpath already; no file twice.
+        /// </summary>
+        private static string Flatten(string dir, string[] parts)
+        {
+            List<string> entries = new List<string>();
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            List<string> sources = new List<string>(parts);
+            sources.Insert(0, dir);
+            foreach (string source in sources)
+            {
+                string[] found = Directory.Exists(source) ? Directory.GetFiles(source, "*.jar", SearchOption.AllDirectories) : source.Split(';');
+                foreach (string entry in found)
+                {
+                    if (entry.Length > 0 && seen.Add(entry)) entries.Add(entry);
+                }
+            }
+            return string.Join(";", entries);
+        }
+
+        /// <summary>
+        /// The offline-player id: MD5 of "OfflinePlayer:" + name with the version 3 and IETF
+        /// variant bits set, as 32 hex digits.
+        /// </summary>
+        private static string OfflineUuid(string name)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes("OfflinePlayer:" + name));
+                hash[6] = (byte)((hash[6] & 0x0f) | 0x30);
+                hash[8] = (byte)((hash[8] & 0x3f) | 0x80);
+                return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        /// <summary>
+        /// Prepares the 5.1.3 client's folder for the -jar launch, which passes no account
+        /// arguments: the client jar is fetched when missing and the session is written beside it.
+        /// </summary>
+        private void webbuilder(string gameDir, string token, string uuid, string name)
+        {
+            string webgldir = Path.Combine(gameDir, "client_wildworld_16", "client_wildworld.webgl.ru");
+            Directory.CreateDirectory(webgldir);
+            string stubJar = Path.Combine(webgldir, "core-stub-1.1.0.jar");
+            if (!File.Exists(stubJar))
+            {
+                AppendLog("[Launcher] Downloading core-stub-1.1.0.jar...");
+                using (WebClient wc = new WebClient())
+                {
+                    wc.Headers.Add("User-Agent", "InfinityLauncher/2.0 (Personal texture)");
+                    wc.DownloadFile("https://create.ru/client/download/client/INET/5.1.3/Wild-World", stubJar);
+                }
+            }
+            File.WriteAllText(Path.Combine(webgldir, "session.json"),
+                "{\"accessToken\":\"" + Config.Escape(token) + "\",\"uuid\":\"" + Config.Escape(uuid) + "\",\"username\":\"" + Config.Escape(name) + "\"}");
+        }
+
         public void TriggerTestLaunch()
         {
             AppendLog("[Launcher] TriggerTestLaunch called");
@@ -367,6 +534,13 @@ namespace LorneTia
             progressBar.IsIndeterminate = true;
             txtStatusMsg.Text = "Проверка игровых файлов...";
             txtStatusMsg.Foreground = Brushes.White;
+
+            // The LorneTia Fabric client has its own flow; the profiles of profiles.json run below.
+            if (config.ProfileType == "fabric")
+            {
+                ThreadPool.QueueUserWorkItem(new t { bv = this, nick = nick }.bw);
+                return;
+            }
 
             ThreadPool.QueueUserWorkItem(delegate (object state)
             {
@@ -686,7 +860,7 @@ namespace LorneTia
                                 string ramFlags = string.Format("-Xmx{0}M -Xms{1}M", ramMb, minRam);
                                 string defJvm = "-Dcom.ruclient.engine=modern";
                                 if (jvmDynamic.IndexOf("-Dcom.ruclient.engine=") != -1)
-                                    defJvm += jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
+                                    defJvm += " " + jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
                                 else
                                     defJvm += " -Dsun.net.inetaddr.ttl=0";
 
@@ -713,11 +887,11 @@ namespace LorneTia
 
                         argsLine = ramFlags + " "
                                    + jvmOptsJ21
-                                   + " -Dcom.ruclient.launcher.dir=" + QuoteWin(gameDir) + " "
+                                   + " -Dcom.ruclient.launcher.dir=" + QuoteArgument(gameDir) + " "
                                    + (hasPatch ? "-javaagent:\"" + jrePatchJar + "\" " : "")
                                    + "-cp \"" + classpath + "\" com.ruclient.client.Main"
-                                   + " --version " + launchTargetName + "_j21 --gameDir " + QuoteWin(gameDir)
-                                   + " --assetsDir " + QuoteWin(Path.Combine(gameDir, "assets"))
+                                   + " --version " + launchTargetName + "_j21 --gameDir " + QuoteArgument(gameDir)
+                                   + " --assetsDir " + QuoteArgument(Path.Combine(gameDir, "assets"))
                                    + " --assetIndex " + assetIndexId
                                    + " --uuid " + (config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick))
                                    + " --username " + nick + " --accessToken " + (string.IsNullOrWhiteSpace(config.AuthToken) ? "null" : config.AuthToken)

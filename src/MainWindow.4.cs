@@ -12,6 +12,9 @@ namespace LorneTia
     {
         private sealed partial class t
         {
+            public MainWindow bv;
+            public string nick;
+
             public void bw(object state)
             {
                 try
@@ -329,34 +332,102 @@ namespace LorneTia
                 if (string.IsNullOrEmpty(key)) return "(none)";
                 return key.Length <= 4 ? "****" : key.Substring(0, 4) + "****";
             }
+        }
 
-            private static string QuoteArgument(string value)
+        private static string QuoteArgument(string value)
+        {
+            if (value == null) value = string.Empty;
+            var quoted = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in value)
             {
-                if (value == null) value = string.Empty;
-                var quoted = new StringBuilder("\"");
-                int backslashes = 0;
-                foreach (char c in value)
+                if (c == '\\')
                 {
-                    if (c == '\\')
-                    {
-                        backslashes++;
-                        continue;
-                    }
-                    if (c == '"')
-                    {
-                        quoted.Append('\\', backslashes * 2 + 1);
-                        quoted.Append('"');
-                    }
-                    else
-                    {
-                        quoted.Append('\\', backslashes);
-                        quoted.Append(c);
-                    }
-                    backslashes = 0;
+                    backslashes++;
+                    continue;
                 }
-                quoted.Append('\\', backslashes * 2);
-                quoted.Append('"');
-                return quoted.ToString();
+                if (c == '"')
+                {
+                    quoted.Append('\\', backslashes * 2 + 1);
+                    quoted.Append('"');
+                }
+                else
+                {
+                    quoted.Append('\\', backslashes);
+                    quoted.Append(c);
+                }
+                backslashes = 0;
+            }
+            quoted.Append('\\', backslashes * 2);
+            quoted.Append('"');
+            return quoted.ToString();
+        }
+
+        /// <summary>
+        /// Fetches the protection bundle into gameDir/branedex-protection when its release.json
+        /// is missing.
+        /// </summary>
+        private void EnsureProtectionBundle(string gameDir)
+        {
+            string protectedDir = Path.Combine(gameDir, "branedex-protection");
+            if (File.Exists(Path.Combine(protectedDir, "release.json"))) return;
+            EnsureFolderOrFileChunks(Path.Combine(gameDir, "branedex-protection.zip"), "protection_chunks", true, protectedDir);
+        }
+
+        /// <summary>
+        /// Fetches the mod when it is missing, and again when the chunk folder's manifest gives
+        /// another totalSize than the local file's length.
+        /// </summary>
+        private void EnsureModUpdatedFromWeb(string modsDir, string modName, string chunkFolder)
+        {
+            string modPath = Path.Combine(modsDir, modName);
+            if (File.Exists(modPath))
+            {
+                try
+                {
+                    string manifestJson;
+                    using (System.Net.WebClient wc = new System.Net.WebClient())
+                        manifestJson = wc.DownloadString("https://downloads.launcher.example/downloads/" + chunkFolder + "/manifest.json");
+                    if (Config.ExtractJsonInt(manifestJson, "totalSize", -1) == new FileInfo(modPath).Length) return;
+                }
+                catch (Exception ex)
+                {
+                    AppendLog("[Launcher] Не удалось проверить обновление " + modName + ": " + ex.Message);
+                    return;
+                }
+                AppendLog("[Launcher] Обновление мода " + modName + "...");
+                File.Delete(modPath);
+            }
+            EnsureFolderOrFileChunks(modPath, chunkFolder, false);
+        }
+
+        /// <summary>
+        /// Copies a missing mod from the first local path that exists, else downloads it from the
+        /// download host plus webPath.
+        /// </summary>
+        private void EnsureModFile(string modsDir, string fileName, string webPath, string localPath1, string localPath2)
+        {
+            string modPath = Path.Combine(modsDir, fileName);
+            if (File.Exists(modPath)) return;
+            foreach (string localPath in new[] { localPath1, localPath2 })
+            {
+                if (File.Exists(localPath))
+                {
+                    File.Copy(localPath, modPath, true);
+                    AppendLog("[Launcher] Скопирован мод: " + fileName);
+                    return;
+                }
+            }
+            try
+            {
+                AppendLog("[Launcher] Загрузка мода " + fileName + "...");
+                using (System.Net.WebClient wc = new System.Net.WebClient())
+                    wc.DownloadFile("https://downloads.launcher.example/downloads/" + webPath, modPath + ".download");
+                File.Move(modPath + ".download", modPath);
+            }
+            catch (Exception ex)
+            {
+                AppendLog("[Launcher] Ошибка загрузки мода " + fileName + ": " + ex.Message);
             }
         }
     }

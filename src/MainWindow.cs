@@ -8,11 +8,39 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace LorneTia
 {
     public partial class MainWindow : Window
     {
+        private Config config;
+        private Grid loginView;
+        private Grid dashboardView;
+        private Grid changelogModal;
+        private Grid settingsView;
+        private TextBox txtConsole;
+        private TextBlock txtGameStatus;
+        private TextBlock txtJavaStatus;
+        private TextBox txtLoginUser;
+        private PasswordBox txtLoginPass;
+        private TextBlock txtLoginError;
+        private ProgressBar prgLogin;
+        private Button btnDoLogin;
+        private TextBlock txtRamVal;
+        private Slider sliderRam;
+        private Button btnPlay;
+        private ProgressBar progressBar;
+        private TextBlock txtStatusMsg;
+        private System.Diagnostics.Process gameProcess;
+
+        private const int WM_SETICON = 0x80;
+        private const int ICON_SMALL = 0;
+        private const int ICON_BIG = 1;
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
         /// <summary>
         /// Runs here because the window handle exists only from this point; earlier,
         /// WindowInteropHelper.Handle would be zero.
