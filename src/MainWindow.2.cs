@@ -179,8 +179,8 @@ namespace LorneTia
             }
 
             if (txtLoginError != null) txtLoginError.Visibility = Visibility.Collapsed;
-            // Disabling the button blocks a second submit while a request is in flight. Pressing
-            // Enter in the password box calls DoLogin directly and does not check this.
+            // Disabling the button blocks a second submit while a request is in flight, from the
+            // button and from Enter in the password box alike.
             if (btnDoLogin != null) btnDoLogin.IsEnabled = false;
             if (prgLogin != null) prgLogin.Visibility = Visibility.Visible;
 
@@ -768,10 +768,11 @@ namespace LorneTia
                 BorderThickness = new Thickness(0),
                 CaretBrush = System.Windows.Media.Brushes.White
             };
-            // Enter in the password box submits, the same as clicking the login button.
+            // Enter in the password box submits, the same as clicking the login button, and is
+            // ignored while that button is disabled by a request in flight.
             txtLoginPass.KeyDown += (s, e) =>
             {
-                if (e.Key == Key.Return) DoLogin();
+                if (e.Key == Key.Return && (btnDoLogin == null || btnDoLogin.IsEnabled)) DoLogin();
             };
             pBorder.Child = txtLoginPass;
             sidebar.Children.Add(pBorder);

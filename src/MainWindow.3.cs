@@ -548,10 +548,11 @@ namespace LorneTia
                 {
                     string gameDir = config.GameDir;
 
-                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "netty-bootstrap.jar"), "libs_netty", false);
-                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "quick-4.0.1.jar"), "libs_quick", false);
-                    EnsureFolderOrFileChunks(Path.Combine(gameDir, "core.jar"), "core_jar", false);
-                    if (!EnsureGameInstalled(gameDir))
+                    // A component that could not be installed stops the launch like a failed game install.
+                    bool componentsInstalled = EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "netty-bootstrap.jar"), "libs_netty", false);
+                    componentsInstalled &= EnsureFolderOrFileChunks(Path.Combine(gameDir, "libraries", "com", "mojang", "quick-4.0.1.jar"), "libs_quick", false);
+                    componentsInstalled &= EnsureFolderOrFileChunks(Path.Combine(gameDir, "core.jar"), "core_jar", false);
+                    if (!componentsInstalled || !EnsureGameInstalled(gameDir))
                     {
                         Dispatcher.Invoke(() =>
                         {
@@ -861,8 +862,8 @@ namespace LorneTia
                                 string defJvm = "-Dcom.ruclient.engine=modern";
                                 if (jvmDynamic.IndexOf("-Dcom.ruclient.engine=") != -1)
                                     defJvm += " " + jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
-                                else
-                                    defJvm += " -Dsun.net.inetaddr.ttl=0";
+                                else // the custom JVM args and the headless flag, after the RAM flags that ramFlags holds
+                                    defJvm += " -Dsun.net.inetaddr.ttl=0" + jvmDynamic.Substring(ramFlags.Length);
 
                                 argsLine = ramFlags + " " + defJvm
                                        + " -cp \"" + classpath + "\" com.ruclient.client.Main"
@@ -884,6 +885,8 @@ namespace LorneTia
                         string jvmOptsJ21 = "-Dcom.ruclient.engine=modern -Dsun.net.inetaddr.ttl=0";
                         if (!string.IsNullOrEmpty(jvmDynamic) && jvmDynamic.Contains("-Dcom.ruclient.engine="))
                             jvmOptsJ21 = jvmDynamic.Substring(jvmDynamic.IndexOf("-Dcom.ruclient.engine="));
+                        else // the custom JVM args and the headless flag, after the RAM flags that ramFlags holds
+                            jvmOptsJ21 += jvmDynamic.Substring(ramFlags.Length);
 
                         argsLine = ramFlags + " "
                                    + jvmOptsJ21
