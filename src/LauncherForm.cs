@@ -7,15 +7,15 @@ using System.Web.Script.Serialization;
 namespace LorneTia
 {
     /// <summary>
-    /// The login request of the site's launcher API: DoLogin sends it with EC, reads the answer
-    /// with Cj and turns it into a LauncherResp with Hr.
+    /// The login request of the site's launcher API: DoLogin sends it with SendRequest, reads the
+    /// answer with ReadResponse and turns it into a LauncherResp with ParseResponse.
     /// </summary>
     public static class LauncherForm
     {
         /// <summary>
         /// Sends the body and returns the request, or null when the server cannot be reached.
         /// </summary>
-        public static HttpWebRequest EC(Uri apiBase, string path, string method, string body, CookieContainer c)
+        public static HttpWebRequest SendRequest(Uri apiBase, string path, string method, string body, CookieContainer c)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace LorneTia
         /// The response body; for an error status, the body of the error response; null when
         /// there is none.
         /// </summary>
-        public static string Cj(HttpWebRequest req)
+        public static string ReadResponse(HttpWebRequest req)
         {
             try
             {
@@ -55,7 +55,7 @@ namespace LorneTia
             }
         }
 
-        public static LauncherResp Hr(string json)
+        public static LauncherResp ParseResponse(string json)
         {
             if (string.IsNullOrEmpty(json)) return null;
             return new JavaScriptSerializer().Deserialize<LauncherResp>(json);

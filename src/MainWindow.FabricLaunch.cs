@@ -10,12 +10,12 @@ namespace LorneTia
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class t
+        private sealed class FabricLaunch
         {
-            public MainWindow bv;
+            public MainWindow window;
             public string nick;
 
-            public void bw(object state)
+            public void Run(object state)
             {
                 try
                 {
@@ -29,13 +29,13 @@ namespace LorneTia
                     }
                     catch (Exception accessError)
                     {
-                        bv.AppendLog("[Launcher] Доступ к C:\\LorneTia ограничен (" + accessError.Message + "). Используется AppData...");
+                        window.AppendLog("[Launcher] Доступ к C:\\LorneTia ограничен (" + accessError.Message + "). Используется AppData...");
                         baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia");
                         if (!Directory.Exists(baseDir)) Directory.CreateDirectory(baseDir);
                     }
 
-                    bv.EnsureGameInstalled(baseDir);
-                    string javaPath = bv.EnsureJavaInstalled(baseDir);
+                    window.EnsureGameInstalled(baseDir);
+                    string javaPath = window.EnsureJavaInstalled(baseDir);
 
                     string targetVersion = "1.21.11";
                     string gameDir = Path.Combine(baseDir, targetVersion);
@@ -97,7 +97,7 @@ namespace LorneTia
                     TryDeleteFile(Path.Combine(modsDir, "fabric-api-0.119.4-1.21.4.jar"));
                     TryDeleteFile(Path.Combine(modsDir, "IAS-9.0.8-1.21.4-fabric.jar"));
 
-                    bv.EnsureProtectionBundle(gameDir);
+                    window.EnsureProtectionBundle(gameDir);
 
                     string[] obsoleteClientJars =
                     {
@@ -120,16 +120,16 @@ namespace LorneTia
                         if (!File.Exists(clientModPath) || new FileInfo(localClientBuild).Length != new FileInfo(clientModPath).Length)
                         {
                             File.Copy(localClientBuild, clientModPath, true);
-                            bv.AppendLog("[Launcher] Синхронизирован мод 1.21.11: " + clientModName);
+                            window.AppendLog("[Launcher] Синхронизирован мод 1.21.11: " + clientModName);
                         }
                     }
                     else
                     {
-                        bv.EnsureModUpdatedFromWeb(modsDir, clientModName, "mod_chunks");
+                        window.EnsureModUpdatedFromWeb(modsDir, clientModName, "mod_chunks");
                     }
 
-                    bv.EnsureModFile(modsDir, "fabric-api-0.141.6-1.21.11.jar", "mods/fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Downloads\\fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\fabric-api-0.141.6-1.21.11.jar");
-                    bv.EnsureModFile(modsDir, "IAS-9.0.8-1.21.11-fabric.jar", "mods/IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Downloads\\IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\IAS-9.0.8-1.21.11-fabric.jar");
+                    window.EnsureModFile(modsDir, "fabric-api-0.141.6-1.21.11.jar", "mods/fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Downloads\\fabric-api-0.141.6-1.21.11.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\fabric-api-0.141.6-1.21.11.jar");
+                    window.EnsureModFile(modsDir, "IAS-9.0.8-1.21.11-fabric.jar", "mods/IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Downloads\\IAS-9.0.8-1.21.11-fabric.jar", "C:\\Users\\user\\Documents\\InfinityLaunchef\\client\\IAS-9.0.8-1.21.11-fabric.jar");
 
                     // Collect native libraries into a single folder.
                     string nativesDir = Path.Combine(baseDir, "bin", "natives");
@@ -187,23 +187,23 @@ namespace LorneTia
                         throw new Exception("Не найдены библиотеки Fabric/Minecraft в " + baseDir);
                     }
 
-                    string licenseKey = BranedexLicense.ResolveLicenseKey(baseDir, bv.config.AuthUsername);
-                    bv.AppendLog("[License] Checking HWID for key: " + MaskLicenseKey(licenseKey));
+                    string licenseKey = BranedexLicense.ResolveLicenseKey(baseDir, window.config.AuthUsername);
+                    window.AppendLog("[License] Checking HWID for key: " + MaskLicenseKey(licenseKey));
                     if (!BranedexLicense.VerifyLicense(licenseKey))
                     {
-                        bv.AppendLog("[License] Verification FAILED for key: " + MaskLicenseKey(licenseKey));
-                        bv.Dispatcher.Invoke(new Action(OnLicenseInvalid));
+                        window.AppendLog("[License] Verification FAILED for key: " + MaskLicenseKey(licenseKey));
+                        window.Dispatcher.Invoke(new Action(OnLicenseInvalid));
                         return;
                     }
-                    bv.AppendLog("[License] Verification OK for key: " + MaskLicenseKey(licenseKey));
+                    window.AppendLog("[License] Verification OK for key: " + MaskLicenseKey(licenseKey));
 
                     string classpathArg = string.Join(";", classpath.ToArray());
                     string sessionUuid = Guid.NewGuid().ToString("N");
 
-                    bv.Dispatcher.Invoke(new Action(() =>
+                    window.Dispatcher.Invoke(new Action(() =>
                     {
-                        bv.progressBar.IsIndeterminate = true;
-                        bv.txtStatusMsg.Text = "Запуск процесса Minecraft Fabric " + targetVersion + "...";
+                        window.progressBar.IsIndeterminate = true;
+                        window.txtStatusMsg.Text = "Запуск процесса Minecraft Fabric " + targetVersion + "...";
                     }));
 
                     string assetsDir = Path.Combine(baseDir, "assets");
@@ -213,18 +213,18 @@ namespace LorneTia
                         assetsDir = fallbackAssetsDir;
                     }
 
-                    int initialHeapMb = bv.config.RamMb <= 3072 ? 256 : 512;
+                    int initialHeapMb = window.config.RamMb <= 3072 ? 256 : 512;
                     string jvmOptions = "-XX:+UnlockExperimentalVMOptions -XX:+UseG1GC -XX:G1NewSizePercent=20 -XX:G1ReservePercent=20 -XX:MaxGCPauseMillis=50 -XX:+UseStringDeduplication -XX:+PerfDisableSharedMem -XX:MaxDirectMemorySize=1024M -Xss1M -Dorg.lwjgl.system.allocator=system -Dsun.java2d.d3d=false -Dsun.java2d.opengl=false -Dsun.java2d.noddraw=true";
-                    string role = string.IsNullOrEmpty(bv.config.AuthRole) ? "player" : bv.config.AuthRole;
-                    int uid = bv.config.AuthUid > 0 ? bv.config.AuthUid : 1;
-                    string siteUser = string.IsNullOrEmpty(bv.config.AuthUsername) ? nick : bv.config.AuthUsername;
+                    string role = string.IsNullOrEmpty(window.config.AuthRole) ? "player" : window.config.AuthRole;
+                    int uid = window.config.AuthUid > 0 ? window.config.AuthUid : 1;
+                    string siteUser = string.IsNullOrEmpty(window.config.AuthUsername) ? nick : window.config.AuthUsername;
                     string identityOptions = string.Format("-Dinfinityrework.role={0} -Dinfinityrework.uid=\"{1}\" -Dinfinityrework.user={2} -Dsite.user={2} -Dsite.role={0}", QuoteArgument(role), uid, QuoteArgument(siteUser));
 
                     var startInfo = new ProcessStartInfo();
                     startInfo.FileName = javaPath;
                     startInfo.Arguments = string.Format(
                         "-Xmx{0}M -Xms{1}M {2} {3} \"-Djava.library.path={4}\" -Duser.language=ru -Duser.country=RU -cp \"{5}\" net.fabricmc.loader.impl.launch.knot.KnotClient --username {6} --version {11} --gameDir \"{7}\" --assetsDir \"{8}\" --assetIndex {9} --uuid {10} --accessToken 0 --userType msa",
-                        bv.config.RamMb,
+                        window.config.RamMb,
                         initialHeapMb,
                         jvmOptions,
                         identityOptions,
@@ -253,62 +253,62 @@ namespace LorneTia
                     startInfo.RedirectStandardError = true;
                     startInfo.CreateNoWindow = true;
 
-                    bv.AppendLog("[Launcher] Запуск игры: " + javaPath + " (Игрок: " + nick + ", RAM: " + bv.config.RamMb + " MB, Dir: " + gameDir + ")");
+                    window.AppendLog("[Launcher] Запуск игры: " + javaPath + " (Игрок: " + nick + ", RAM: " + window.config.RamMb + " MB, Dir: " + gameDir + ")");
 
-                    bv.gameProcess = Process.Start(startInfo);
-                    bv.gameProcess.OutputDataReceived += OnGameOutput;
-                    bv.gameProcess.ErrorDataReceived += OnGameError;
-                    bv.gameProcess.BeginOutputReadLine();
-                    bv.gameProcess.BeginErrorReadLine();
+                    window.gameProcess = Process.Start(startInfo);
+                    window.gameProcess.OutputDataReceived += OnGameOutput;
+                    window.gameProcess.ErrorDataReceived += OnGameError;
+                    window.gameProcess.BeginOutputReadLine();
+                    window.gameProcess.BeginErrorReadLine();
 
-                    bv.Dispatcher.Invoke(new Action(OnGameStarted));
-                    bv.gameProcess.WaitForExit();
-                    bv.Dispatcher.Invoke(new Action(OnGameExited));
+                    window.Dispatcher.Invoke(new Action(OnGameStarted));
+                    window.gameProcess.WaitForExit();
+                    window.Dispatcher.Invoke(new Action(OnGameExited));
                 }
                 catch (Exception ex)
                 {
-                    bv.Dispatcher.Invoke(new Action(() =>
+                    window.Dispatcher.Invoke(new Action(() =>
                     {
-                        bv.btnPlay.IsEnabled = true;
-                        bv.progressBar.Visibility = Visibility.Collapsed;
-                        bv.txtStatusMsg.Text = "Ошибка: " + ex.Message;
-                        bv.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(240, 80, 80));
-                        bv.AppendLog("[CRITICAL] " + ex.ToString());
+                        window.btnPlay.IsEnabled = true;
+                        window.progressBar.Visibility = Visibility.Collapsed;
+                        window.txtStatusMsg.Text = "Ошибка: " + ex.Message;
+                        window.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(240, 80, 80));
+                        window.AppendLog("[CRITICAL] " + ex.ToString());
                     }));
                 }
             }
 
             private void OnLicenseInvalid()
             {
-                bv.progressBar.Visibility = Visibility.Collapsed;
-                bv.btnPlay.IsEnabled = true;
-                bv.txtStatusMsg.Text = "Лицензия недействительна";
+                window.progressBar.Visibility = Visibility.Collapsed;
+                window.btnPlay.IsEnabled = true;
+                window.txtStatusMsg.Text = "Лицензия недействительна";
                 MessageBox.Show("Лицензия недействительна", "Ошибка лицензии", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
             private void OnGameOutput(object sender, DataReceivedEventArgs e)
             {
-                if (!string.IsNullOrEmpty(e.Data)) bv.AppendLog(e.Data);
+                if (!string.IsNullOrEmpty(e.Data)) window.AppendLog(e.Data);
             }
 
             private void OnGameError(object sender, DataReceivedEventArgs e)
             {
-                if (!string.IsNullOrEmpty(e.Data)) bv.AppendLog("[STDERR] " + e.Data);
+                if (!string.IsNullOrEmpty(e.Data)) window.AppendLog("[STDERR] " + e.Data);
             }
 
             private void OnGameStarted()
             {
-                bv.progressBar.Visibility = Visibility.Collapsed;
-                bv.btnPlay.IsEnabled = true;
-                bv.txtStatusMsg.Text = "✓ Minecraft запущен! (PID: " + bv.gameProcess.Id + "). Приятной игры!";
-                bv.txtStatusMsg.Foreground = Brushes.White;
-                bv.SwitchTab("console");
+                window.progressBar.Visibility = Visibility.Collapsed;
+                window.btnPlay.IsEnabled = true;
+                window.txtStatusMsg.Text = "✓ Minecraft запущен! (PID: " + window.gameProcess.Id + "). Приятной игры!";
+                window.txtStatusMsg.Foreground = Brushes.White;
+                window.SwitchTab("console");
             }
 
             private void OnGameExited()
             {
-                bv.txtStatusMsg.Text = "Minecraft завершён. Готов к новому запуску.";
-                bv.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(160, 170, 190));
+                window.txtStatusMsg.Text = "Minecraft завершён. Готов к новому запуску.";
+                window.txtStatusMsg.Foreground = new SolidColorBrush(Color.FromRgb(160, 170, 190));
             }
 
             private static void TryDeleteFile(string path)

@@ -118,10 +118,10 @@ namespace LorneTia
                     {
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {
-                            string destPath2 = ResolveEntryPath(extractDir, entry.FullName);
-                            Directory.CreateDirectory(Path.GetDirectoryName(destPath2));
+                            string entryPath = ResolveEntryPath(extractDir, entry.FullName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
                             if (!string.IsNullOrEmpty(entry.Name))
-                                entry.ExtractToFile(destPath2, true);
+                                entry.ExtractToFile(entryPath, true);
                         }
                     }
                     try { File.Delete(tempZip); } catch { }
@@ -491,7 +491,7 @@ namespace LorneTia
         /// Prepares the 5.1.3 client's folder for the -jar launch, which passes no account
         /// arguments: the client jar is fetched when missing and the session is written beside it.
         /// </summary>
-        private void webbuilder(string gameDir, string token, string uuid, string name)
+        private void PrepareWildWorldClient(string gameDir, string token, string uuid, string name)
         {
             string webgldir = Path.Combine(gameDir, "client_wildworld_16", "client_wildworld.webgl.ru");
             Directory.CreateDirectory(webgldir);
@@ -538,7 +538,7 @@ namespace LorneTia
             // The LorneTia Fabric client has its own flow; the profiles of profiles.json run below.
             if (config.ProfileType == "fabric")
             {
-                ThreadPool.QueueUserWorkItem(new t { bv = this, nick = nick }.bw);
+                ThreadPool.QueueUserWorkItem(new FabricLaunch { window = this, nick = nick }.Run);
                 return;
             }
 
@@ -590,11 +590,11 @@ namespace LorneTia
                                 {
                                     int strS = vJson.IndexOf('\"', ui + 5) + 1;
                                     int strE = vJson.IndexOf('\"', strS);
-                                    string u = vJson.Substring(strS, strE - strS);
-                                    int snI = u.LastIndexOf("objects/");
-                                    if (snI != -1)
+                                    string assetIndexUrl = vJson.Substring(strS, strE - strS);
+                                    int objectsIdx = assetIndexUrl.LastIndexOf("objects/");
+                                    if (objectsIdx != -1)
                                     {
-                                        assetIndexId = u.Substring(snI + 8);
+                                        assetIndexId = assetIndexUrl.Substring(objectsIdx + 8);
                                         if (assetIndexId.StartsWith("er_") && !assetIndexId.StartsWith("der_"))
                                             assetIndexId = "d" + assetIndexId;
                                         AppendLog("[Launcher] Parsed assetIndex ID: " + assetIndexId);
@@ -610,27 +610,27 @@ namespace LorneTia
 
 
                     HashSet<string> downloaded = new HashSet<string>();
-                    foreach (var kv in ConfigLoader.GetServerDownloads(config.ProfileType))
+                    foreach (var download in ConfigLoader.GetServerDownloads(config.ProfileType))
                     {
-                        string dest = Path.Combine(gameDir, kv.DestPath.Replace('/', Path.DirectorySeparatorChar));
+                        string dest = Path.Combine(gameDir, download.DestPath.Replace('/', Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
 
-                        if (File.Exists(dest) && downloaded.Contains(kv.DestPath))
+                        if (File.Exists(dest) && downloaded.Contains(download.DestPath))
                         {
                             FileInfo fi = new FileInfo(dest);
                             if (fi.Length > 1000000)
                             {
-                                AppendLog("[Launcher] " + kv.DestPath + " (already exists, 5s skip)");
+                                AppendLog("[Launcher] " + download.DestPath + " (already exists, 5s skip)");
                                 continue;
                             }
                         }
-                        downloaded.Add(kv.DestPath);
+                        downloaded.Add(download.DestPath);
 
-                        AppendLog("[Launcher] Downloading " + kv.DestPath + "...");
+                        AppendLog("[Launcher] Downloading " + download.DestPath + "...");
                         using (var wc = new WebClient())
                         {
                             wc.Headers.Add("User-Agent", "InfinityLauncher/2.0 (Personal texture)");
-                            wc.DownloadFile(kv.Url, dest);
+                            wc.DownloadFile(download.Url, dest);
                         }
 
                         string targetNextPath = ConfigLoader.TargetNextPath(config.ProfileType);
@@ -707,13 +707,13 @@ namespace LorneTia
                         else
                         {
                             // Register all other libraries
-                            string l401L = Path.Combine(lib401dir, "libraries");
-                            string l401l = Path.Combine(lib401dir, "lib"); // singular lib
-                            if (Directory.Exists(l401L)) classpath = Flatten(l401L, new string[] { l401L });
-                            if (Directory.Exists(l401l))
+                            string lib401Libraries = Path.Combine(lib401dir, "libraries");
+                            string lib401Lib = Path.Combine(lib401dir, "lib");
+                            if (Directory.Exists(lib401Libraries)) classpath = Flatten(lib401Libraries, new string[] { lib401Libraries });
+                            if (Directory.Exists(lib401Lib))
                             {
-                                if (!string.IsNullOrEmpty(classpath)) classpath = Flatten(l401l, new string[] { l401l, classpath });
-                                else classpath = Flatten(l401l, new string[] { l401l });
+                                if (!string.IsNullOrEmpty(classpath)) classpath = Flatten(lib401Lib, new string[] { lib401Lib, classpath });
+                                else classpath = Flatten(lib401Lib, new string[] { lib401Lib });
                             }
                         }
                     }
@@ -789,7 +789,7 @@ namespace LorneTia
                                     string uuid4 = config.AuthUid > 0 ? "tw" + config.AuthUid : OfflineUuid(nick4);
 
                                     // Run modern official RuClient 5.1.3!
-                                    webbuilder(gameDir, config.AuthToken, uuid4, nick4);
+                                    PrepareWildWorldClient(gameDir, config.AuthToken, uuid4, nick4);
                                     string webgldir = Path.Combine(gameDir, "client_wildworld_16", "client_wildworld.webgl.ru");
                                     if (!Directory.Exists(webgldir)) Directory.CreateDirectory(webgldir);
                                     string targetJar = Path.Combine(webgldir, "core-stub-1.1.0.jar");

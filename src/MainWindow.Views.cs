@@ -230,7 +230,7 @@ namespace LorneTia
 
                     // The JSON body is built by string concatenation. Both values pass through
                     // Config.Escape before being placed between the quotes.
-                    HttpWebRequest req = LauncherForm.EC(apiBase, "auth/login.php", "POST", "{\"username\":\"" + Config.Escape(u) + "\",\"password\":\"" + Config.Escape(p) + "\"}", container);
+                    HttpWebRequest req = LauncherForm.SendRequest(apiBase, "auth/login.php", "POST", "{\"username\":\"" + Config.Escape(u) + "\",\"password\":\"" + Config.Escape(p) + "\"}", container);
                     // A null request is treated as a failure to reach the server. The user is then
                     // offered a local identity instead of the invalid-credentials message.
                     if (req == null)
@@ -275,24 +275,24 @@ namespace LorneTia
 
                     // A null response and one with ok == false both end in the same
                     // invalid-credentials message.
-                    LauncherResp ar = LauncherForm.Hr(LauncherForm.Cj(req));
-                    if (ar != null && ar.ok)
+                    LauncherResp response = LauncherForm.ParseResponse(LauncherForm.ReadResponse(req));
+                    if (response != null && response.ok)
                     {
                         Dispatcher.Invoke(new Action(() =>
                         {
                             config.IsLoggedIn = true;
                             // Null token and expiry fields are stored as empty strings, so these
                             // config values are never null after a successful login.
-                            config.AuthToken = ar.token ?? "";
-                            config.GuardToken = ar.guardToken ?? "";
-                            config.AuthExpiresAt = ar.expiresAt ?? "";
+                            config.AuthToken = response.token ?? "";
+                            config.GuardToken = response.guardToken ?? "";
+                            config.AuthExpiresAt = response.expiresAt ?? "";
                             // The nickname is taken from the top-level field first, then from
                             // user.nickname, then from the typed name. For example, if the top
                             // level is null and user.nickname is "Neo", "Neo" is stored.
-                            config.Nickname = ar.nickname ?? (ar.user != null && ar.user.nickname != null ? ar.user.nickname : u);
-                            config.AuthUsername = ar.username ?? u;
-                            config.AuthUid = ar.uid;
-                            config.AuthRole = ar.role ?? "player";
+                            config.Nickname = response.nickname ?? (response.user != null && response.user.nickname != null ? response.user.nickname : u);
+                            config.AuthUsername = response.username ?? u;
+                            config.AuthUid = response.uid;
+                            config.AuthRole = response.role ?? "player";
                             config.Save();
                             
                             if (loginView != null) loginView.Visibility = Visibility.Collapsed;
@@ -819,15 +819,15 @@ namespace LorneTia
             // This is the same template shape as the Launch button, with an 11-pixel corner
             // radius.
             ControlTemplate loginBtnTmpl = new ControlTemplate(typeof(Button));
-            System.Windows.FrameworkElementFactory b1 = new System.Windows.FrameworkElementFactory(typeof(Border));
-            b1.SetValue(Border.CornerRadiusProperty, new CornerRadius(11));
-            b1.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
-            b1.SetValue(Border.EffectProperty, new System.Windows.TemplateBindingExtension(Button.EffectProperty));
-            System.Windows.FrameworkElementFactory c1 = new System.Windows.FrameworkElementFactory(typeof(ContentPresenter));
-            c1.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            c1.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-            b1.AppendChild(c1);
-            loginBtnTmpl.VisualTree = b1;
+            System.Windows.FrameworkElementFactory loginBorder = new System.Windows.FrameworkElementFactory(typeof(Border));
+            loginBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(11));
+            loginBorder.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
+            loginBorder.SetValue(Border.EffectProperty, new System.Windows.TemplateBindingExtension(Button.EffectProperty));
+            System.Windows.FrameworkElementFactory loginContent = new System.Windows.FrameworkElementFactory(typeof(ContentPresenter));
+            loginContent.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            loginContent.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            loginBorder.AppendChild(loginContent);
+            loginBtnTmpl.VisualTree = loginBorder;
             btnDoLogin.Template = loginBtnTmpl;
 
             btnDoLogin.Click += (s, e) => DoLogin();
@@ -849,16 +849,16 @@ namespace LorneTia
             // This template also binds BorderBrush and BorderThickness, because this button,
             // unlike the other two, draws a visible outline.
             ControlTemplate offBtnTmpl = new ControlTemplate(typeof(Button));
-            System.Windows.FrameworkElementFactory ob = new System.Windows.FrameworkElementFactory(typeof(Border));
-            ob.SetValue(Border.CornerRadiusProperty, new CornerRadius(9));
-            ob.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
-            ob.SetValue(Border.BorderBrushProperty, new System.Windows.TemplateBindingExtension(Button.BorderBrushProperty));
-            ob.SetValue(Border.BorderThicknessProperty, new System.Windows.TemplateBindingExtension(Button.BorderThicknessProperty));
-            System.Windows.FrameworkElementFactory oc = new System.Windows.FrameworkElementFactory(typeof(ContentPresenter));
-            oc.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            oc.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-            ob.AppendChild(oc);
-            offBtnTmpl.VisualTree = ob;
+            System.Windows.FrameworkElementFactory offlineBorder = new System.Windows.FrameworkElementFactory(typeof(Border));
+            offlineBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(9));
+            offlineBorder.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
+            offlineBorder.SetValue(Border.BorderBrushProperty, new System.Windows.TemplateBindingExtension(Button.BorderBrushProperty));
+            offlineBorder.SetValue(Border.BorderThicknessProperty, new System.Windows.TemplateBindingExtension(Button.BorderThicknessProperty));
+            System.Windows.FrameworkElementFactory offlineContent = new System.Windows.FrameworkElementFactory(typeof(ContentPresenter));
+            offlineContent.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            offlineContent.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            offlineBorder.AppendChild(offlineContent);
+            offBtnTmpl.VisualTree = offlineBorder;
             btnOffline.Template = offBtnTmpl;
 
             btnOffline.Click += (s, e) =>

@@ -9,9 +9,9 @@ namespace LorneTia.Tests
         // As DoLogin calls it: EC sends, Cj reads, Hr parses.
         private static LauncherResp Login(Uri apiBase)
         {
-            HttpWebRequest req = LauncherForm.EC(apiBase, "auth/login.php", "POST", "{\"username\":\"neo\",\"password\":\"secret\"}", new CookieContainer());
+            HttpWebRequest req = LauncherForm.SendRequest(apiBase, "auth/login.php", "POST", "{\"username\":\"neo\",\"password\":\"secret\"}", new CookieContainer());
             Assert.NotNull(req);
-            return LauncherForm.Hr(LauncherForm.Cj(req));
+            return LauncherForm.ParseResponse(LauncherForm.ReadResponse(req));
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace LorneTia.Tests
         public void NothingListeningGivesNullRequest()
         {
             Uri apiBase = new Uri("http://127.0.0.1:" + TestServer.FreePort() + "/api/launcher/");
-            Assert.Null(LauncherForm.EC(apiBase, "auth/login.php", "POST", "{}", new CookieContainer()));
+            Assert.Null(LauncherForm.SendRequest(apiBase, "auth/login.php", "POST", "{}", new CookieContainer()));
         }
 
         [Fact]
