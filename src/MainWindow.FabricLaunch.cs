@@ -82,10 +82,10 @@ namespace LorneTia
                         }
                     }
 
-                    string gameClientJar = Path.Combine(gameDir, "versions", "1.21.11", "1.21.11.jar");
+                    string gameClientJar = Path.Combine(gameDir, "versions", targetVersion, targetVersion + ".jar");
                     if (!File.Exists(gameClientJar) || new FileInfo(gameClientJar).Length < 1000L)
                     {
-                        string sharedClientJar = Path.Combine(baseDir, "versions", "1.21.11", "1.21.11.jar");
+                        string sharedClientJar = Path.Combine(baseDir, "versions", targetVersion, targetVersion + ".jar");
                         if (File.Exists(sharedClientJar))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(gameClientJar));
@@ -166,7 +166,7 @@ namespace LorneTia
                     {
                         foreach (string libraryJar in Directory.GetFiles(libraryDir, "*.jar", SearchOption.AllDirectories))
                         {
-                            if (libraryJar.IndexOf("intermediary", StringComparison.OrdinalIgnoreCase) != -1 && libraryJar.IndexOf("1.21.11", StringComparison.OrdinalIgnoreCase) == -1)
+                            if (libraryJar.IndexOf("intermediary", StringComparison.OrdinalIgnoreCase) != -1 && libraryJar.IndexOf(targetVersion, StringComparison.OrdinalIgnoreCase) == -1)
                                 continue;
                             string libraryName = Path.GetFileName(libraryJar);
                             if (libraryName.StartsWith("fabric-loader-", StringComparison.OrdinalIgnoreCase) && !libraryName.Equals("fabric-loader-0.20.1.jar", StringComparison.OrdinalIgnoreCase))
@@ -178,7 +178,7 @@ namespace LorneTia
                     string minecraftJar = Path.Combine(gameDir, "versions", targetVersion, targetVersion + ".jar");
                     if (!File.Exists(minecraftJar))
                     {
-                        minecraftJar = Path.Combine(baseDir, "versions", "1.21.11", "1.21.11.jar");
+                        minecraftJar = Path.Combine(baseDir, "versions", targetVersion, targetVersion + ".jar");
                     }
                     if (File.Exists(minecraftJar)) classpath.Add(minecraftJar);
 

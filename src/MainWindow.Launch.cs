@@ -163,7 +163,7 @@ namespace LorneTia
 
         private bool EnsureGameInstalled(string gameDir)
         {
-            // 1. Fast-track synchronization from the running developer's local inventory directory!
+            // Fast-track synchronization from the running developer's local inventory directory!
             string localDevObjects = @"C:\Users\user\Documents\InfinityLaunchef\game\assets\objects";
             string targetObjects = Path.Combine(gameDir, "assets", "objects");
             if (Directory.Exists(localDevObjects))
@@ -237,7 +237,6 @@ namespace LorneTia
                     AppendLog(string.Format("[Downloader] Загрузка части {0}/{1}: {2}...", i + 1, chunksList.Count, chunksList[i]));
 
                     long partStartPos = fs.Position;
-                    bool success = false;
                     for (int attempt = 1; attempt <= 3; attempt++)
                     {
                         try
@@ -272,7 +271,6 @@ namespace LorneTia
                                     });
                                 }
                             }
-                            success = true;
                             break; // success!
                         }
                         catch (Exception ex)
@@ -758,7 +756,7 @@ namespace LorneTia
                                     + " --ru"
                                     + " --username " + nick4 + " --id " + uuid4
                                     + " --access " + (string.IsNullOrEmpty(config.AuthToken) ? "null" : config.AuthToken)
-                                    + " --tw-name " + nick4 + " --tw-uid " + (long)config.AuthUid;
+                                    + " --tw-name " + nick4 + " --tw-uid " + config.AuthUid;
                                     break;
                                 }
                             case "wildstab401":
@@ -793,7 +791,6 @@ namespace LorneTia
                                     string webgldir = Path.Combine(gameDir, "client_wildworld_16", "client_wildworld.webgl.ru");
                                     if (!Directory.Exists(webgldir)) Directory.CreateDirectory(webgldir);
                                     string targetJar = Path.Combine(webgldir, "core-stub-1.1.0.jar");
-                                    bool correctedStub = false;
                                     if (File.Exists(targetJar))
                                     {
                                         try
@@ -820,7 +817,6 @@ namespace LorneTia
                                                             wc.Headers.Add("User-Agent", "InfinityLauncher/2.0 (Personal texture)");
                                                             wc.DownloadFile("https://create.ru/client/download/client/INET/5.1.3/Wild-World", targetJar);
                                                         }
-                                                        correctedStub = true;
                                                         AppendLog("[Launcher] Successfully replaced corrupt-old stub with official WebGlApplet jar.");
                                                     }
                                                     catch (Exception dlex)
@@ -836,20 +832,15 @@ namespace LorneTia
                                         }
                                     }
 
-                                    int launchRamMb = ramMb > 0 ? ramMb : 6144;
-                                    if (launchRamMb < 1024) launchRamMb = 1024;
-                                    if (launchRamMb > 16384) launchRamMb = 16384;
-
-                                    int launchMinRam = System.Math.Min(launchRamMb, 1024);
-                                    string launchJvmDynamic = "-Xmx" + launchRamMb + "M -Xms" + launchMinRam + "M";
+                                    string launchJvmDynamic = "-Xmx" + ramMb + "M -Xms" + minRam + "M";
                                     if (!string.IsNullOrEmpty(config.JvmArgs))
                                     {
                                         launchJvmDynamic += " " + config.JvmArgs;
                                     }
 
                                     argsLine = (string.IsNullOrEmpty(config.JvmArgs)
-                                    ? "-Xmx" + launchRamMb + "M -Xms512M"
-                                    : "-Xmx" + launchRamMb + "M -Xms" + launchMinRam + "M")
+                                    ? "-Xmx" + ramMb + "M -Xms512M"
+                                    : "-Xmx" + ramMb + "M -Xms" + minRam + "M")
                                     + " " + (string.IsNullOrEmpty(launchJvmDynamic) ? wildJvmExtras : launchJvmDynamic)
                                     + " -jar \"" + Path.Combine(webgldir, "core-stub-1.1.0.jar") + "\"";
                                     break;
